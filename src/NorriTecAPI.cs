@@ -50,10 +50,14 @@ namespace PrilaDex
         /// </summary>
         private static bool routerStatusIgnore = false;
         /// <summary>
-        /// Created unconnected. It is opened lazily in GetInfoGatewayLAN and FindMacGateways, and
-        /// the LAN connect path uses it to ask gateways for their configuration.
+        /// Created unconnected. It is opened lazily by ConnectUDPComm, and the LAN connect path
+        /// uses it to ask gateways for their configuration.
         /// </summary>
         private static NorriTecComm udpComm = new NorriTecComm(null);
+        /// <summary>
+        /// Mobile alarm settings last given to SetInfoMobile; null until then.
+        /// </summary>
+        private static MobileInfo? mobileInfo = null;
 
         private const int BAUDRATE = 115200;
         private static Timer scanTimer = null;
@@ -374,11 +378,14 @@ namespace PrilaDex
         {
             //set default TTL time
             DBGetTTL();
+            ConnectUDPComm();
 
             NorriTecComm comm = commList.Find(x => x.ConnectAddress.Equals(ipAddress));
             if (comm == null)
             {
                 NorriTecComm commNew = new NorriTecComm(null);
+                // The mobile settings go to the gateway each time its link comes up.
+                commNew.SetGatewayLanConnectionDelegate((connection, address) => SendMobileInfoToGateway(address));
                 if (commNew.Connect(ConnType.GATEWAY_LAN, ipAddress, portNumber))
                 {
                     commNew.RegistReceivedDelegate(ReceivedMessage);
@@ -396,8 +403,7 @@ namespace PrilaDex
                     };
                     controllerList.Add("G:" + ipAddress, gatewayInfo);
 
-                    // Sent on the shared UDP comm, not on the new connection. If udpComm has never
-                    // been connected, this request has no channel to go out on.
+                    // Sent on the shared UDP comm, not on the new connection.
                     udpComm.GWUDPGetConfigure(2);
                     ScanTimerStart();
                     return true;
@@ -473,13 +479,7 @@ namespace PrilaDex
                 var disconnectedAddress = new GatewayInfo { ipAddress = "" };
                 int sendCnt = 0;
 
-                if (udpComm.ConnectionStatus == ConnType.DISCONNECTED)
-                {
-                    if (udpComm.Connect(ConnType.GATEWAY_UDP,null, 0))
-                    {
-                        udpComm.RegistReceivedDelegate(ReceivedMessage);
-                    }
-                }
+                ConnectUDPComm();
                 Object val;
                 // Cleared so that only a reply arriving after this call ends the wait.
                 if (controllerList.TryGetValue("G:" + ipAddress, out val) && val.GetType().Equals(typeof(GatewayInfo)))
@@ -512,6 +512,21 @@ namespace PrilaDex
         }
 
         /// <summary>
+        /// Lazy UDP connect, shared by ConnectGatewayLAN, GetInfoGatewayLAN and FindMacGateways.
+        /// The receive delegate is registered only when this connect succeeds.
+        /// </summary>
+        private static void ConnectUDPComm()
+        {
+            if (udpComm.ConnectionStatus == ConnType.DISCONNECTED)
+            {
+                if (udpComm.Connect(ConnType.GATEWAY_UDP, null, 0))
+                {
+                    udpComm.RegistReceivedDelegate(ReceivedMessage);
+                }
+            }
+        }
+
+        /// <summary>
         /// Discovers gateways over UDP and returns MAC-to-IP pairs.
         /// </summary>
         public static Task<Dictionary<string,string>> FindMacGateways()
@@ -521,15 +536,7 @@ namespace PrilaDex
                 Dictionary<string, string> list = new Dictionary<string, string>();
                 int sendCnt = 0;
 
-                // Lazy UDP connect, shared with GetInfoGatewayLAN. The receive delegate is
-                // registered only when this connect succeeds.
-                if (udpComm.ConnectionStatus == ConnType.DISCONNECTED)
-                {
-                    if (udpComm.Connect(ConnType.GATEWAY_UDP, null, 0))
-                    {
-                        udpComm.RegistReceivedDelegate(ReceivedMessage);
-                    }
-                }
+                ConnectUDPComm();
                 // Requests are sent only while macIpList is empty. Once any gateway has answered,
                 // later calls return the accumulated list at once without probing again.
                 while (macIpList.Count==0)
@@ -559,27 +566,56 @@ namespace PrilaDex
 
         #region Mobile
         /// <summary>
-        /// Body is empty, so calling it has no effect.
+        /// Builds a MobileInfo from the arguments and hands it on to SetInfoMobile(MobileInfo).
         /// </summary>
         public static void SetInfoMobile(string newMobileId, string newMobilePassword, 
             bool newMobileAlarmEnable, bool mobileAlarmRed, bool mobileAlarmOrange, 
             bool mobileAlarmGreen, bool mobileAlarmBlue, bool mobileAlarmWhite, bool mobileAlarmSound)
         {
+            SetInfoMobile(new MobileInfo
+            {
+                MobileId = newMobileId,
+                MobilePassword = newMobilePassword,
+                MobileAlarmEnable = newMobileAlarmEnable,
+                MobileAlarmRed = mobileAlarmRed,
+                MobileAlarmOrange = mobileAlarmOrange,
+                MobileAlarmGreen = mobileAlarmGreen,
+                MobileAlarmBlue = mobileAlarmBlue,
+                MobileAlarmWhite = mobileAlarmWhite,
+                MobileAlarmSound = mobileAlarmSound
+            });
         }
 
+        /// <summary>
+        /// Keeps the info and sends it to every connected LAN gateway.
+        /// </summary>
         public static void SetInfoMobile(MobileInfo newMobileInfo)
         {
+            mobileInfo = newMobileInfo;
+            foreach (NorriTecComm comm in commList.FindAll(x => x.ConnectionStatus == ConnType.GATEWAY_LAN))
+                SendMobileInfoToGateway(comm.ConnectAddress);
         }
 
+        /// <summary>
+        /// Returns the info last set, or an empty MobileInfo before any was set.
+        /// </summary>
         public static MobileInfo GetInfoMobile()
         {
-            // Returns null, since MobileInfo is compared with null elsewhere only if it is a
-            // class, and default of a reference type is null.
-            return default(MobileInfo);
+            return mobileInfo.GetValueOrDefault();
         }
 
+        /// <summary>
+        /// Sends the kept info to the LAN gateway with this address. Nothing is sent before
+        /// SetInfoMobile, nor to a gateway whose link is not up.
+        /// </summary>
         private static void SendMobileInfoToGateway(string ipAddress)
         {
+            NorriTecComm comm = commList.Find(x => x.ConnectAddress.Equals(ipAddress) && x.ConnectionStatus == ConnType.GATEWAY_LAN);
+            if (comm == null || mobileInfo == null)
+                return;
+            MobileInfo info = mobileInfo.Value;
+            comm.SetMobileAlarm(info.MobileAlarmEnable, info.MobileId, info.MobilePassword, info.MobileAlarmRed,
+                info.MobileAlarmOrange, info.MobileAlarmGreen, info.MobileAlarmBlue, info.MobileAlarmWhite, info.MobileAlarmSound);
         }
         #endregion
 
@@ -1710,6 +1746,7 @@ namespace PrilaDex
                                     controllerList.Remove("G:" + comm.ConnectAddress);
                                 }
                                 controllerList.Add("G:" + comm.ConnectAddress, gateway);
+                                comm.SetCommGroupId(gateway.GroupId);
                             }
                             else
                             {

@@ -483,10 +483,8 @@ namespace PrilaDex
 
             data[2] = soundNumber;
 
-            // Although named for groups, this passes false for the group flag, so the ids are sent
-            // the same way as node ids in SoundControl.
             Send( RFMessage.Generate(RFMessage.StartBit.GconV1StartBit,
-            false, groupIds, 
+            true, groupIds, 
                                     RFMessage.Command.Router_Control, 
                                     RFMessage.Reply.reply_mesh, 
                                     replydelay, 
@@ -1240,7 +1238,6 @@ namespace PrilaDex
 
         /// <summary>
         /// Payload is name (0-19), group id (20-21), channel (22), pan id (23-24), tx power (25).
-        /// Note that this always sends once, whatever `times` is.
         /// </summary>
         public bool DongleSetConfigure(string name, ushort newGroupId, ushort panId, byte channel, int txpower, byte replydelay, int times)
         {
@@ -1274,7 +1271,7 @@ namespace PrilaDex
                                     RFMessage.Reply.reply_serial,
                                     replydelay, 
                                     data),
-                                    1);
+                                    times);
             return true;
         }
 

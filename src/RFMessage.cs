@@ -625,6 +625,7 @@ namespace PrilaDex
                         }
                         break;
                     case Command.Dongle_Get_Configure:
+                    case Command.Dongle_Set_Configure:
                         {
                             i = 0;
                             rfmsg.usbDongle.NodeId = rfmsg.SourceNodeID;

@@ -18,7 +18,6 @@ readline.createInterface({ input: process.stdin }).on('line', (line) => {
   const hex = line.trim();
   if (!/^([0-9A-Fa-f]{2})+$/.test(hex)) return;
   console.error('rx ' + hex);
-  // Routers answer one after another, as over the air, so each answer is a line of its own.
-  device.handle(Buffer.from(hex, 'hex'), REPLY.set).forEach((reply, i) => setTimeout(() =>
-    process.stdout.write(reply.toString('hex').toUpperCase() + '\n'), 40 * i));
+  process.stdout.write(device.handle(Buffer.from(hex, 'hex'), REPLY.set)
+    .map((reply) => reply.toString('hex').toUpperCase() + '\n').join(''));
 });

@@ -150,7 +150,7 @@ namespace PrilaDex.Connections
             string[] ip = gw.IPAddress.Split('.');
             string[] subnet = gw.SubnetMask.Split('.');
             string[] gateway = gw.GatewayIp.Split('.');
-            // The MAC is expected as six hex octets separated by dashes, the form produced by
+            // The MAC is expected as six decimal octets separated by dashes, the form produced by
             // GetGatewayConfig.
             string[] mac = gw.MacAddress.Split('-');
             string[] master = gw.MasterIp.Split('.');
@@ -177,12 +177,12 @@ namespace PrilaDex.Connections
             data[pos + 3] = Convert.ToByte(gateway[3].ToString());
             pos += 4;
             //MAC Address
-            data[pos] = Convert.ToByte(mac[0].ToString(), 16);
-            data[pos + 1] = Convert.ToByte(mac[1].ToString(), 16);
-            data[pos + 2] = Convert.ToByte(mac[2].ToString(), 16);
-            data[pos + 3] = Convert.ToByte(mac[3].ToString(), 16);
-            data[pos + 4] = Convert.ToByte(mac[4].ToString(), 16);
-            data[pos + 5] = Convert.ToByte(mac[5].ToString(), 16);
+            data[pos] = Convert.ToByte(mac[0].ToString());
+            data[pos + 1] = Convert.ToByte(mac[1].ToString());
+            data[pos + 2] = Convert.ToByte(mac[2].ToString());
+            data[pos + 3] = Convert.ToByte(mac[3].ToString());
+            data[pos + 4] = Convert.ToByte(mac[4].ToString());
+            data[pos + 5] = Convert.ToByte(mac[5].ToString());
             pos += 6;
             //TCP Port
             data[pos] = (byte)((gw.TCPPort & 0xff0000) >> 16);

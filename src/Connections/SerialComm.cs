@@ -103,17 +103,21 @@ namespace PrilaDex.Connections
 
         /// <summary>
         /// Runs on the SerialPort event thread; a ReadLine or parse failure is swallowed, so that
-        /// line is lost.
+        /// line is lost. One event may stand for several lines, so every line already received
+        /// is read.
         /// </summary>
         private void sPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             try
             {
-                string str = sPort.ReadLine();
-                Debug.WriteLine("Recv message to " + sPort.PortName + " : " + str);
-                RFMessage msg = RFMessage.Parse(str);
+                do
+                {
+                    string str = sPort.ReadLine();
+                    Debug.WriteLine("Recv message to " + sPort.PortName + " : " + str);
+                    RFMessage msg = RFMessage.Parse(str);
 
-                receivedDelegate?.Invoke(msg);
+                    receivedDelegate?.Invoke(msg);
+                } while (sPort.BytesToRead > 0);
             }
             catch
             {

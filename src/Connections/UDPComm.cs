@@ -64,7 +64,7 @@ namespace PrilaDex.Connections
             catch (Exception e)
             {
                 Debug.WriteLine("An UDP Exception has occurred!" + e.ToString());
-                if (sampleUdpThread != null) sampleUdpThread.Abort();
+                UDPClose();
                 return false;
             }
         }
@@ -130,24 +130,29 @@ namespace PrilaDex.Connections
             {
                 Debug.WriteLine("A Socket Exception has occurred!" + e.ToString());
             }
+            catch (ObjectDisposedException e)
+            {
+                Debug.WriteLine("UDP socket closed : " + e.Message);
+            }
         }
 
         /// <summary>
-        /// Aborts the thread before closing the socket, so the thread never reads from a disposed
-        /// socket.
+        /// Closing the socket ends the thread's blocked ReceiveFrom; the thread is waited for before
+        /// the socket is dropped, so it never reads from another one.
         /// </summary>
         public void UDPClose()
         {
+            if (server != null)
+                server.Close();
+
             if (sampleUdpThread != null)
             {
-                sampleUdpThread.Abort();
+                sampleUdpThread.Join();
                 sampleUdpThread = null;
             }
 
-
             if (server != null)
             {
-                server.Close();
                 server.Dispose();
                 server = null;
                 Debug.WriteLine("UDPClose");
@@ -172,6 +177,7 @@ namespace PrilaDex.Connections
                 try
                 {
                     Socket sendSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                    sendSocket.EnableBroadcast = true;
                     sendSocket.SendTo(msg, sender);
                     sendSocket.Close();
                 }
