@@ -26,6 +26,7 @@ namespace PrilaDex.Tests
         static readonly string StubDir = FindStubDir();
         static DateTime controlWindowEnd = DateTime.MinValue;
         readonly List<Process> processes = new List<Process>();
+        readonly List<NorriTecComm> comms = new List<NorriTecComm>();
         protected readonly ConcurrentQueue<string> GatewayLog = new ConcurrentQueue<string>();
         protected readonly ConcurrentQueue<(ushort node, RouterStatus status)> Events = new ConcurrentQueue<(ushort, RouterStatus)>();
 
@@ -49,6 +50,16 @@ namespace PrilaDex.Tests
             Start("socat", "pty,raw,echo=0,link=" + port, ("EXEC:node " + Path.Combine(StubDir, "serial.js") + " " + mode + " " + config).Trim());
             Assert.True(Until(() => File.Exists(port)), "socat made no port");
             return port;
+        }
+
+        /// <summary>Connects a NorriTecComm as a caller does; the replies it parses go to the queue.</summary>
+        protected NorriTecComm Comm(ConnType type, string address, int baudrateOrPort, ConcurrentQueue<RFMessage> replies)
+        {
+            var comm = new NorriTecComm(null);
+            Assert.True(comm.Connect(type, address, baudrateOrPort));
+            comm.RegistReceivedDelegate((c, msg) => { if (msg != null) replies.Enqueue(msg); });
+            comms.Add(comm);
+            return comm;
         }
 
         /// <summary>Starts gateway.js on LAMP_GW_IP and waits until it listens.</summary>
@@ -85,11 +96,12 @@ namespace PrilaDex.Tests
 
         /// <summary>
         /// NorriTecAPI drops path and scan replies for ten seconds after each control send, and
-        /// ControlRoutersLED/Sound repeat theirs; tests that need those replies wait this out.
+        /// ControlRoutersLED/Sound repeat theirs; RFMessage.Parse drops them for 1.5 s after
+        /// SelectedLedControl and SoundControl(Router). Tests that need those replies wait this out.
         /// </summary>
-        protected static void ControlSent()
+        protected static void ControlSent(double seconds = 11.5)
         {
-            controlWindowEnd = DateTime.Now.AddSeconds(11.5);
+            controlWindowEnd = DateTime.Now.AddSeconds(seconds);
         }
 
         protected static void WaitOutControlWindow()
@@ -120,6 +132,7 @@ namespace PrilaDex.Tests
         {
             NorriTecAPI.SetScanInterval(0);
             NorriTecAPI.DisconnectAndClearAllConnection();
+            comms.ForEach(c => c.Disconnect());
             foreach (var p in processes)
             {
                 p.Kill(true);
