@@ -1,0 +1,119 @@
+using System.Collections.Concurrent;
+using System.Linq;
+using PrilaDex;
+using PrilaDex.Devices;
+using Xunit;
+
+namespace PrilaDex.Tests
+{
+    /// <summary>
+    /// A gateway on the LAN: the stand-in runs in its own network namespace, the tests in the
+    /// library's (see test.sh).
+    /// </summary>
+    public class LanTests : StubTest
+    {
+        const string Mac = "170-187-204-13-238-255";
+
+        public LanTests()
+        {
+            LanGateway();
+        }
+
+        void ConnectLan()
+        {
+            Assert.True(NorriTecAPI.ConnectGatewayLAN(GatewayIp, GatewayPort));
+            Assert.True(Until(() => GatewayLog.Contains("join {\"DeviceType\":\"pc\"}")));
+            // The UDP configuration reply gives the link its group id.
+            Assert.True(Until(() => NorriTecAPI.GetConnectedControllerList().Any(c => c.GroupId == 20)));
+        }
+
+        [Fact]
+        public void FindMacGatewaysFindsTheGateway()
+        {
+            Assert.Equal(GatewayIp, NorriTecAPI.FindMacGateways().Result[Mac]);
+        }
+
+        [Fact]
+        public void LanGatewayConnectsReportsItsInfoAndControlsItsRouters()
+        {
+            ConnectLan();
+            Assert.True(NorriTecAPI.GetConnectStatusGatewayLAN(GatewayIp));
+            GatewayInfo info = NorriTecAPI.GetInfoGatewayLAN(GatewayIp).Result;
+            Assert.Equal(("Gateway-1", (ushort)20, GatewayIp, Mac), (info.Name, info.GroupId, info.IpAddress, info.MacAddress));
+            ControllerInfo controller = Assert.Single(NorriTecAPI.GetConnectedControllerList());
+            Assert.Equal((GatewayIp, "Gateway-1"), (controller.Address, controller.Name));
+
+            NorriTecAPI.DeleteRouterList(201);
+            Assert.True(NorriTecAPI.AddRouterListManually(201, 20));
+            ControlSent();
+            Assert.True(NorriTecAPI.ControlRoutersLED(new ushort[] { 201 }, LEDState.BLINK, LEDState.OFF, LEDState.OFF, LEDState.ON, LEDState.OFF));
+            Assert.True(EventFor(201, s => s.Red == LEDState.BLINK && s.Blue == LEDState.ON));
+
+            NorriTecAPI.DisconnectGatewayLAN(GatewayIp);
+            Assert.False(NorriTecAPI.GetConnectStatusGatewayLAN(GatewayIp));
+            Assert.Null(NorriTecAPI.GetConnectedControllerList());
+        }
+
+        [Fact]
+        public void GetInfoGatewayLANOfAnAddressWithNoGatewayIsEmpty()
+        {
+            Assert.Equal("", NorriTecAPI.GetInfoGatewayLAN(PcIp).Result.IpAddress);
+        }
+
+        [Fact]
+        public void GatewayConfigRoundTripsOverHttp()
+        {
+            Gateway gateway = NorriTecComm.GetGatewayConfig(GatewayIp, GatewayPort);
+            Assert.Equal((Mac, "Gateway-1", (ushort)20, 3000), (gateway.MacAddress, gateway.Name, gateway.GroupId, gateway.TCPPort));
+            gateway.Name = "GW-Renamed";
+            gateway.GroupId = 21;
+            Gateway set = NorriTecComm.SetGatewayConfig(GatewayIp, GatewayPort, gateway);
+            Assert.Equal(("GW-Renamed", (ushort)21), (set.Name, set.GroupId));
+            Gateway again = NorriTecComm.GetGatewayConfig(GatewayIp, GatewayPort);
+            Assert.Equal((Mac, "GW-Renamed", (ushort)21, GatewayIp), (again.MacAddress, again.Name, again.GroupId, again.IPAddress));
+        }
+
+        [Fact]
+        public void SetGatewayMasterReachesTheGateway()
+        {
+            NorriTecComm comm = Comm(ConnType.GATEWAY_LAN, GatewayIp, GatewayPort, new ConcurrentQueue<RFMessage>());
+            Assert.True(Until(comm.IsOpen));
+            comm.SetGatewayMaster(PcIp);
+            Assert.True(Until(() => NorriTecComm.GetGatewayConfig(GatewayIp, GatewayPort).MasterIp == PcIp));
+        }
+
+        [Fact]
+        public void UdpLinkConnectsDisconnectsAndConnectsAgain()
+        {
+            var comm = new NorriTecComm(null);
+            Assert.True(comm.Connect(ConnType.GATEWAY_UDP, null, 0));
+            comm.Disconnect();
+            Assert.False(comm.IsOpen());
+            Assert.True(comm.Connect(ConnType.GATEWAY_UDP, null, 0));
+            NorriTecComm.DisconnectUDP();
+            Assert.False(comm.IsOpen());
+            comm.Disconnect();
+            // Left connected: the link is shared with NorriTecAPI.
+            Assert.True(comm.Connect(ConnType.GATEWAY_UDP, null, 0));
+            Assert.True(comm.IsOpen());
+        }
+
+        [Fact]
+        public void MobileSettingsReachConnectedAndLaterConnectedGateways()
+        {
+            NorriTecAPI.SetInfoMobile("mobile-1", "pw-1", true, true, false, true, false, false, true);
+            MobileInfo info = NorriTecAPI.GetInfoMobile();
+            Assert.Equal(("mobile-1", "pw-1", true, true, false, true, false, false, true),
+                         (info.MobileId, info.MobilePassword, info.MobileAlarmEnable, info.MobileAlarmRed, info.MobileAlarmOrange,
+                          info.MobileAlarmGreen, info.MobileAlarmBlue, info.MobileAlarmWhite, info.MobileAlarmSound));
+            ConnectLan();
+            Assert.True(Until(() => GatewayLog.Contains("set-mobile {\"MobileID\":\"mobile-1\",\"Password\":\"pw-1\",\"Alarm\":\"True\",\"Red\":\"True\"," +
+                                                        "\"Orange\":\"False\",\"Green\":\"True\",\"Blue\":\"False\",\"White\":\"False\",\"SoundNumber\":\"True\"}")));
+
+            NorriTecAPI.SetInfoMobile(new MobileInfo { MobileId = "mobile-2", MobilePassword = "pw-2", MobileAlarmBlue = true });
+            Assert.Equal(("mobile-2", true, false), (NorriTecAPI.GetInfoMobile().MobileId, NorriTecAPI.GetInfoMobile().MobileAlarmBlue, NorriTecAPI.GetInfoMobile().MobileAlarmEnable));
+            Assert.True(Until(() => GatewayLog.Contains("set-mobile {\"MobileID\":\"mobile-2\",\"Password\":\"pw-2\",\"Alarm\":\"False\",\"Red\":\"False\"," +
+                                                        "\"Orange\":\"False\",\"Green\":\"False\",\"Blue\":\"True\",\"White\":\"False\",\"SoundNumber\":\"False\"}")));
+        }
+    }
+}
