@@ -34,4 +34,9 @@ for dev in "$PC_NS veth-pc" "$LAMP_GW_NETNS veth-gw"; do
 done
 
 dotnet build tests
-ip netns exec "$PC_NS" dotnet test tests --no-build
+log=$(mktemp)
+status=0
+ip netns exec "$PC_NS" dotnet test tests --no-build 2>&1 | tee "$log" || status=$?
+sed -nE 's/.*Failed: +([0-9]+), Passed: +([0-9]+), Skipped: +([0-9]+).*/\2 passed, \1 failed, \3 skipped/p' "$log"
+rm -f "$log"
+exit $status

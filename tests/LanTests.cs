@@ -99,6 +99,26 @@ namespace PrilaDex.Tests
         }
 
         [Fact]
+        public void GatewayConfigurationIsSetOverUdp()
+        {
+            // No receive delegate of its own: the UDP link is shared with NorriTecAPI.
+            var comm = new NorriTecComm(null);
+            Assert.True(comm.Connect(ConnType.GATEWAY_UDP, null, 0));
+            byte[] ip = GatewayIp.Split('.').Select(byte.Parse).ToArray();
+            byte[] mask = { 255, 255, 255, 0 };
+            byte[] mac = { 0xAA, 0xBB, 0xCC, 0x0D, 0xEE, 0xFF };
+            Assert.True(comm.GWUDPSetConfigure(new Gateway
+            {
+                Name = "GW-Udp", GroupId = 22, IPAddressByte = ip, SubnetMaskByte = mask, GatewayIpByte = new byte[4],
+                MacAddressByte = mac, TCPPort = GatewayPort, MasterIpAddressByte = new byte[12], CompanyId = "Udp"
+            }));
+            Assert.True(Until(() => NorriTecComm.GetGatewayConfig(GatewayIp, GatewayPort).Name == "GW-Udp"));
+            Assert.True(comm.GWUDPSetConfigure("GW-Udp2", 23, ip, mask, new byte[4], mac, GatewayPort, new byte[12], 0, 0, 1));
+            Assert.True(Until(() => NorriTecComm.GetGatewayConfig(GatewayIp, GatewayPort).GroupId == 23));
+            Assert.Equal("GW-Udp2", NorriTecComm.GetGatewayConfig(GatewayIp, GatewayPort).Name);
+        }
+
+        [Fact]
         public void MobileSettingsReachConnectedAndLaterConnectedGateways()
         {
             NorriTecAPI.SetInfoMobile("mobile-1", "pw-1", true, true, false, true, false, false, true);
