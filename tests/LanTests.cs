@@ -43,11 +43,7 @@ namespace PrilaDex.Tests
             ControllerInfo controller = Assert.Single(NorriTecAPI.GetConnectedControllerList());
             Assert.Equal((GatewayIp, "Gateway-1"), (controller.Address, controller.Name));
 
-            NorriTecAPI.DeleteRouterList(201);
-            Assert.True(NorriTecAPI.AddRouterListManually(201, 20));
-            ControlSent();
-            Assert.True(NorriTecAPI.ControlRoutersLED(new ushort[] { 201 }, LEDState.BLINK, LEDState.OFF, LEDState.OFF, LEDState.ON, LEDState.OFF));
-            Assert.True(EventFor(201, s => s.Red == LEDState.BLINK && s.Blue == LEDState.ON));
+            ControlRouterOfGroup20();
 
             NorriTecAPI.DisconnectGatewayLAN(GatewayIp);
             Assert.False(NorriTecAPI.GetConnectStatusGatewayLAN(GatewayIp));

@@ -55,12 +55,7 @@ namespace PrilaDex.Tests
             Assert.Equal(("Gateway-1", (ushort)20, "170-187-204-13-238-255", 3000, "PrilaDex"),
                          (info.Name, info.GroupId, info.MacAddress, info.TCPPortNumber, info.CompanyId));
 
-            // The gateway's group id routes control through it.
-            NorriTecAPI.DeleteRouterList(201);
-            Assert.True(NorriTecAPI.AddRouterListManually(201, 20));
-            ControlSent();
-            Assert.True(NorriTecAPI.ControlRoutersLED(new ushort[] { 201 }, LEDState.OFF, LEDState.ON, LEDState.OFF, LEDState.OFF, LEDState.BLINK));
-            Assert.True(EventFor(201, s => s.Orange == LEDState.ON && s.White == LEDState.BLINK));
+            ControlRouterOfGroup20();
 
             NorriTecAPI.DisconnectGatewayUSB(port);
             Assert.False(NorriTecAPI.GetConnectStatusGatewayUSB(port));
@@ -130,7 +125,8 @@ namespace PrilaDex.Tests
             Assert.True(NorriTecAPI.SetScanInterval(1));
             Assert.Equal((method, 1u), (NorriTecAPI.GetScanMethod(), NorriTecAPI.GetScanInterval()));
             WaitOutControlWindow();
-            Assert.True(EventFor(102, s => s.Red == LEDState.OFF));
+            // The ALL method polls one listed router a second, whatever its group.
+            Assert.True(EventFor(102, s => s.Red == LEDState.OFF, 10000));
             Assert.True(Until(() => NorriTecAPI.GetInfoRouter(102).Name == "Scanned-" + method));
             Assert.Equal(3, NorriTecAPI.GetInfoRouter(102).LampLayerCount);
         }

@@ -27,6 +27,7 @@ namespace PrilaDex.Tests
         static DateTime controlWindowEnd = DateTime.MinValue;
         readonly List<Process> processes = new List<Process>();
         readonly List<NorriTecComm> comms = new List<NorriTecComm>();
+        /// <summary>The lines the LAN gateway stand-in writes, one an event.</summary>
         protected readonly ConcurrentQueue<string> GatewayLog = new ConcurrentQueue<string>();
         protected readonly ConcurrentQueue<(ushort node, RouterStatus status)> Events = new ConcurrentQueue<(ushort, RouterStatus)>();
 
@@ -126,6 +127,19 @@ namespace PrilaDex.Tests
         protected bool EventFor(ushort node, Func<RouterStatus, bool> match, int milliseconds = 5000)
         {
             return Until(() => Events.Any(e => e.node == node && match(e.status)), milliseconds);
+        }
+
+        /// <summary>
+        /// Switches router 201 of group 20 through NorriTecAPI, which routes it through the
+        /// controller whose group id is 20, and waits for the new state.
+        /// </summary>
+        protected void ControlRouterOfGroup20()
+        {
+            NorriTecAPI.DeleteRouterList(201);
+            Assert.True(NorriTecAPI.AddRouterListManually(201, 20));
+            ControlSent();
+            Assert.True(NorriTecAPI.ControlRoutersLED(new ushort[] { 201 }, LEDState.OFF, LEDState.ON, LEDState.OFF, LEDState.OFF, LEDState.BLINK));
+            Assert.True(EventFor(201, s => s.Orange == LEDState.ON && s.White == LEDState.BLINK));
         }
 
         public void Dispose()
