@@ -112,16 +112,32 @@ namespace PrilaDex.Tests
                 Thread.Sleep(left);
         }
 
+        /// <summary>
+        /// Polls the condition. NorriTecAPI's lists are changed on receive threads while a test reads
+        /// them, so a read that throws counts as not yet.
+        /// </summary>
         public static bool Until(Func<bool> condition, int milliseconds = 5000)
         {
             var watch = Stopwatch.StartNew();
-            while (!condition())
+            while (!Holds(condition))
             {
                 if (watch.ElapsedMilliseconds > milliseconds)
                     return false;
                 Thread.Sleep(50);
             }
             return true;
+        }
+
+        static bool Holds(Func<bool> condition)
+        {
+            try
+            {
+                return condition();
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         protected bool EventFor(ushort node, Func<RouterStatus, bool> match, int milliseconds = 5000)
