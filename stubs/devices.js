@@ -232,4 +232,4 @@ class Device {
   }
 }
 
-module.exports = { Device, loadConfig, parseFrame, macText, mac, REPLY };
+module.exports = { Device, loadConfig, parseFrame, macText, REPLY };
