@@ -27,11 +27,10 @@ ip netns add "$LAMP_GW_NETNS"
 ip link add veth-pc netns "$PC_NS" type veth peer name veth-gw netns "$LAMP_GW_NETNS"
 ip -n "$PC_NS" addr add "$LAMP_PC_IP/24" dev veth-pc
 ip -n "$LAMP_GW_NETNS" addr add "$LAMP_GW_IP/24" dev veth-gw
-for dev in "$PC_NS veth-pc" "$LAMP_GW_NETNS veth-gw"; do
-  set -- $dev
-  ip -n "$1" link set lo up
-  ip -n "$1" link set "$2" up
-done
+ip -n "$PC_NS" link set lo up
+ip -n "$PC_NS" link set veth-pc up
+ip -n "$LAMP_GW_NETNS" link set lo up
+ip -n "$LAMP_GW_NETNS" link set veth-gw up
 
 dotnet build tests
 log=$(mktemp)

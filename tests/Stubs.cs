@@ -68,7 +68,7 @@ namespace PrilaDex.Tests
         {
             Assert.False(string.IsNullOrEmpty(GatewayIp), "LAMP_GW_IP is not set: run the tests with ./test.sh");
             Start("ip", "netns", "exec", Environment.GetEnvironmentVariable("LAMP_GW_NETNS"),
-                          "node", Path.Combine(StubDir, "gateway.js"), GatewayIp);
+                  "node", Path.Combine(StubDir, "gateway.js"), GatewayIp);
             Assert.True(Until(() => GatewayLog.Any(l => l.StartsWith("listening"))), "the gateway stand-in did not start");
         }
 
@@ -82,7 +82,7 @@ namespace PrilaDex.Tests
             return file;
         }
 
-        Process Start(string file, params string[] args)
+        void Start(string file, params string[] args)
         {
             var info = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (string a in args)
@@ -92,7 +92,6 @@ namespace PrilaDex.Tests
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
             processes.Add(p);
-            return p;
         }
 
         /// <summary>
