@@ -127,7 +127,8 @@ namespace PrilaDex.Tests
                                                         "\"Orange\":\"False\",\"Green\":\"True\",\"Blue\":\"False\",\"White\":\"False\",\"SoundNumber\":\"True\"}")));
 
             NorriTecAPI.SetInfoMobile(new MobileInfo { MobileId = "mobile-2", MobilePassword = "pw-2", MobileAlarmBlue = true });
-            Assert.Equal(("mobile-2", true, false), (NorriTecAPI.GetInfoMobile().MobileId, NorriTecAPI.GetInfoMobile().MobileAlarmBlue, NorriTecAPI.GetInfoMobile().MobileAlarmEnable));
+            info = NorriTecAPI.GetInfoMobile();
+            Assert.Equal(("mobile-2", true, false), (info.MobileId, info.MobileAlarmBlue, info.MobileAlarmEnable));
             Assert.True(Until(() => GatewayLog.Contains("set-mobile {\"MobileID\":\"mobile-2\",\"Password\":\"pw-2\",\"Alarm\":\"False\",\"Red\":\"False\"," +
                                                         "\"Orange\":\"False\",\"Green\":\"False\",\"Blue\":\"True\",\"White\":\"False\",\"SoundNumber\":\"False\"}")));
         }
