@@ -688,8 +688,9 @@ namespace PrilaDex
             LEDState blue, LEDState white)
         {
             // The counter and timer are static and shared. A second call while repeats are still
-            // running resets the count and replaces the field, so the old timer's handler reads
-            // the new count and stops the new timer.
+            // running stops them, so only the newest command is repeated.
+            if (sendControlLEDTimer != null)
+                sendControlLEDTimer.Stop();
             sendControlLEDCount = 0;
             // Read from the database on every call. A value of 0 or 1 gives a single send, and the
             // timer stops on its first tick.
@@ -775,6 +776,8 @@ namespace PrilaDex
         /// </summary>
         public static bool ControlRoutersSound(UInt16[] nodeIds, ushort soundNumber)
         {
+            if (sendControlSoundTimer != null)
+                sendControlSoundTimer.Stop();
             sendControlSoundCount = 0;
             int times = GetSendNumber();
 

@@ -113,6 +113,25 @@ namespace PrilaDex.Tests
             Assert.Equal(3, NorriTecAPI.GetStatusRouter(102).SoundNumber);
         }
 
+        [Fact]
+        public void AControlSentWhileAnotherRepeatsReplacesIt()
+        {
+            ConnectDongle();
+            NorriTecAPI.DeleteRouterList(102);
+            NorriTecAPI.AddRouterListManually(102, 10);
+            ControlSent();
+            Assert.True(NorriTecAPI.ControlRoutersLED(new ushort[] { 102 }, LEDState.ON, LEDState.ON, LEDState.ON, LEDState.ON, LEDState.ON));
+            Thread.Sleep(100);
+            Assert.True(NorriTecAPI.ControlRoutersLED(new ushort[] { 102 }, LEDState.OFF, LEDState.OFF, LEDState.OFF, LEDState.OFF, LEDState.BLINK));
+            Thread.Sleep(1500);
+            Assert.Equal((LEDState.OFF, LEDState.BLINK), (NorriTecAPI.GetStatusRouter(102).Red, NorriTecAPI.GetStatusRouter(102).White));
+            Assert.True(NorriTecAPI.ControlRoutersSound(new ushort[] { 102 }, 2));
+            Thread.Sleep(100);
+            Assert.True(NorriTecAPI.ControlRoutersSound(new ushort[] { 102 }, 4));
+            Thread.Sleep(1500);
+            Assert.Equal(4, NorriTecAPI.GetStatusRouter(102).SoundNumber);
+        }
+
         [Theory]
         [InlineData(ScanMethod.GROUP)]
         [InlineData(ScanMethod.ALL)]
