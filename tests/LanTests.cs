@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Threading;
 using PrilaDex;
 using PrilaDex.Devices;
 using Xunit;
@@ -25,6 +26,38 @@ namespace PrilaDex.Tests
             Assert.True(Until(() => GatewayLog.Contains("join {\"DeviceType\":\"pc\"}")));
             // The UDP configuration reply gives the link its group id.
             Assert.True(Until(() => NorriTecAPI.GetConnectedControllerList().Any(c => c.GroupId == 20)));
+        }
+
+        /// <summary>The number of lines the gateway stand-in wrote for one event.</summary>
+        int Count(string evt)
+        {
+            return GatewayLog.Count(l => l == evt || l.StartsWith(evt + " "));
+        }
+
+        [Fact]
+        public void EachRoundOfTheLinkDeliversItsMobileSettingsAndFramesOnce()
+        {
+            const int rounds = 6;
+            int sends = NorriTecAPI.GetSendNumber();
+            NorriTecAPI.SetScanInterval(0);
+            NorriTecAPI.SetInfoMobile("mobile-r", "pw-r", true, true, true, true, true, true, true);
+            NorriTecAPI.DeleteRouterList(201);
+            Assert.True(NorriTecAPI.AddRouterListManually(201, 20));
+            for (int round = 1; round <= rounds; round++)
+            {
+                Assert.True(NorriTecAPI.ConnectGatewayLAN(GatewayIp, GatewayPort));
+                // The join shows that the link is up. The settings go out with it, and the control
+                // follows while the link is new.
+                Assert.True(Until(() => Count("join") >= round));
+                Assert.Equal(20, NorriTecAPI.GetInfoGatewayLAN(GatewayIp).Result.GroupId);
+                Assert.True(NorriTecAPI.ControlRoutersLED(new ushort[] { 201 }, LEDState.ON, LEDState.OFF, LEDState.ON, LEDState.OFF, LEDState.ON));
+                Assert.True(Until(() => Count("set-mobile") >= round, 2000), "round " + round + ": the settings did not come");
+                Until(() => Count("rf-down") >= sends * round, 10000);
+                NorriTecAPI.DisconnectGatewayLAN(GatewayIp);
+                Until(() => Count("disconnect") >= round);
+            }
+            Thread.Sleep(1000);
+            Assert.Equal((rounds, rounds, sends * rounds, rounds), (Count("join"), Count("set-mobile"), Count("rf-down"), Count("disconnect")));
         }
 
         [Fact]

@@ -51,7 +51,9 @@ namespace PrilaDex.Connections
             }
 
             Debug.WriteLine("Try to connect : SocketIO " + ipAddress + ":" + portNumber);
-            socket = IO.Socket("http://" + ipAddress + ":" + portNumber.ToString());
+            // The link stays on long-polling: the client library drops or doubles what is emitted
+            // while it upgrades the transport to a websocket.
+            socket = IO.Socket("http://" + ipAddress + ":" + portNumber.ToString(), new IO.Options { Upgrade = false });
 
             socket.On(Quobject.SocketIoClientDotNet.Client.Socket.EVENT_CONNECT, () =>
             {
