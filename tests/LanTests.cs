@@ -47,7 +47,7 @@ namespace PrilaDex.Tests
             {
                 Assert.True(NorriTecAPI.ConnectGatewayLAN(GatewayIp, GatewayPort));
                 // The join shows that the link is up. The settings go out with it, and the control
-                // follows while the link is new.
+                // follows while the link is new, which is when a transport upgrade would hold both back.
                 Assert.True(Until(() => Count("join") >= round));
                 Assert.Equal(20, NorriTecAPI.GetInfoGatewayLAN(GatewayIp).Result.GroupId);
                 Assert.True(NorriTecAPI.ControlRoutersLED(new ushort[] { 201 }, LEDState.ON, LEDState.OFF, LEDState.ON, LEDState.OFF, LEDState.ON));

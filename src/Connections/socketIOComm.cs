@@ -51,8 +51,8 @@ namespace PrilaDex.Connections
             }
 
             Debug.WriteLine("Try to connect : SocketIO " + ipAddress + ":" + portNumber);
-            // The link stays on long-polling: the client library drops or doubles what is emitted
-            // while it upgrades the transport to a websocket.
+            // The link stays on long-polling: the client library drops, holds back or doubles what
+            // is emitted while it upgrades the transport to a websocket.
             socket = IO.Socket("http://" + ipAddress + ":" + portNumber.ToString(), new IO.Options { Upgrade = false });
 
             socket.On(Quobject.SocketIoClientDotNet.Client.Socket.EVENT_CONNECT, () =>
