@@ -1529,6 +1529,15 @@ namespace PrilaDex
             }
         }
         /// <summary>
+        /// Lists every known router of the group on the scan list of each controller in that group.
+        /// A configure reply gives its controller a new entry, which starts without a scan list.
+        /// </summary>
+        private static void AddScanNodesOfGroup(ushort groupId)
+        {
+            foreach (KeyValuePair<UInt16, UInt16> router in routerGroupIdList.Where(x => x.Value == groupId).ToArray())
+                AddScanNode(router.Key, groupId);
+        }
+        /// <summary>
         /// Removes nodeId from every controller's scan list, whatever its group. A node is listed
         /// under at most its current group.
         /// </summary>
@@ -1718,6 +1727,7 @@ namespace PrilaDex
                             // the comm, so it is never empty here, and GetInfoUSBDongle uses that
                             // to detect success.
                             controllerList.Add("U:" + comm.ConnectAddress, usbDongle);
+                            AddScanNodesOfGroup(usbDongle.groupId);
                             // Control and scan route by this group id. Until the reply arrives,
                             // the comm cannot serve any group.
                             comm.SetCommGroupId(rfMessage.usbDongle.GroupId);
@@ -1749,6 +1759,7 @@ namespace PrilaDex
                                     controllerList.Remove("G:" + comm.ConnectAddress);
                                 }
                                 controllerList.Add("G:" + comm.ConnectAddress, gateway);
+                                AddScanNodesOfGroup(gateway.groupId);
                                 comm.SetCommGroupId(gateway.GroupId);
                             }
                             else
@@ -1768,6 +1779,7 @@ namespace PrilaDex
                                         controllerList.Remove("G:" + gateway.IpAddress);
                                     }
                                     controllerList.Add("G:" + gateway.IpAddress, gateway);
+                                    AddScanNodesOfGroup(gateway.groupId);
                                 }
                             }
                             break;

@@ -69,10 +69,18 @@ namespace PrilaDex.Tests
         [Fact]
         public void LanGatewayConnectsReportsItsInfoAndControlsItsRouters()
         {
+            WaitOutControlWindow();
             ConnectLan();
+            NorriTecAPI.DeleteRouterList(201);
+            Assert.True(NorriTecAPI.AddRouterListManually(201, 20));
+            Assert.True(NorriTecAPI.SetScanMethod(ScanMethod.GROUP));
             Assert.True(NorriTecAPI.GetConnectStatusGatewayLAN(GatewayIp));
             GatewayInfo info = NorriTecAPI.GetInfoGatewayLAN(GatewayIp).Result;
             Assert.Equal(("Gateway-1", (ushort)20, GatewayIp, Mac), (info.Name, info.GroupId, info.IpAddress, info.MacAddress));
+            // The configure reply leaves router 201 on the gateway's scan list, so the scan polls it.
+            int sent = Count("rf-down");
+            Assert.True(NorriTecAPI.SetScanInterval(1));
+            Assert.True(Until(() => Count("rf-down") > sent));
             ControllerInfo controller = Assert.Single(NorriTecAPI.GetConnectedControllerList());
             Assert.Equal((GatewayIp, "Gateway-1"), (controller.Address, controller.Name));
 

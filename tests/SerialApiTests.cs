@@ -48,12 +48,20 @@ namespace PrilaDex.Tests
         [Fact]
         public void SerialGatewayConnectsReportsItsInfoAndControlsItsRouters()
         {
-            string port = Serial("gateway");
+            WaitOutControlWindow();
+            string port = Serial("gateway", ConfigWithRouterName(201, "Scanned-Gateway"));
             Assert.True(NorriTecAPI.ConnectGatewayUSB(port));
             Assert.True(NorriTecAPI.GetConnectStatusGatewayUSB(port));
+            Assert.True(Until(() => NorriTecAPI.GetConnectedControllerList().Any(c => c.GroupId == 20)));
+            NorriTecAPI.DeleteRouterList(201);
+            Assert.True(NorriTecAPI.AddRouterListManually(201, 20));
+            Assert.True(NorriTecAPI.SetScanMethod(ScanMethod.GROUP));
             GatewayInfo info = NorriTecAPI.GetInfoGatewayUSB(port).Result;
             Assert.Equal(("Gateway-1", (ushort)20, "170-187-204-13-238-255", 3000, "PrilaDex"),
                          (info.Name, info.GroupId, info.MacAddress, info.TCPPortNumber, info.CompanyId));
+            // The configure reply leaves router 201 on the gateway's scan list, so the scan brings its name.
+            Assert.True(NorriTecAPI.SetScanInterval(1));
+            Assert.True(Until(() => NorriTecAPI.GetInfoRouter(201).Name == "Scanned-Gateway"));
 
             ControlRouterOfGroup20();
 
@@ -137,13 +145,15 @@ namespace PrilaDex.Tests
         [InlineData(ScanMethod.ALL)]
         public void PeriodicScanBringsStateAndInfoOfAListedRouter(ScanMethod method)
         {
-            ConnectDongle(ConfigWithRouterName(102, "Scanned-" + method));
+            WaitOutControlWindow();
+            string port = ConnectDongle(ConfigWithRouterName(102, "Scanned-" + method));
             NorriTecAPI.DeleteRouterList(102);
             Assert.True(NorriTecAPI.AddRouterListManually(102, 10));
+            // A configure reply after the router was listed leaves it on the dongle's scan list.
+            Assert.Equal(10, NorriTecAPI.GetInfoUSBDongle(port).Result.GroupId);
             Assert.True(NorriTecAPI.SetScanMethod(method));
             Assert.True(NorriTecAPI.SetScanInterval(1));
             Assert.Equal((method, 1u), (NorriTecAPI.GetScanMethod(), NorriTecAPI.GetScanInterval()));
-            WaitOutControlWindow();
             // The ALL method polls one listed router a second, whatever its group.
             Assert.True(EventFor(102, s => s.Red == LEDState.OFF, 10000));
             Assert.True(Until(() => NorriTecAPI.GetInfoRouter(102).Name == "Scanned-" + method));
