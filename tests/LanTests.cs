@@ -108,6 +108,9 @@ namespace PrilaDex.Tests
             Assert.Equal(("GW-Renamed", (ushort)21), (set.Name, set.GroupId));
             Gateway again = NorriTecComm.GetGatewayConfig(GatewayIp, GatewayPort);
             Assert.Equal((Mac, "GW-Renamed", (ushort)21, GatewayIp), (again.MacAddress, again.Name, again.GroupId, again.IPAddress));
+            // A reply without the optional master IP leaves MasterIp null.
+            gateway.MasterIp = null;
+            Assert.Equal("GW-Renamed", NorriTecComm.SetGatewayConfig(GatewayIp, GatewayPort, gateway).Name);
         }
 
         [Fact]

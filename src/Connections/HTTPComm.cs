@@ -153,7 +153,8 @@ namespace PrilaDex.Connections
             // The MAC is expected as six decimal octets separated by dashes, the form produced by
             // GetGatewayConfig.
             string[] mac = gw.MacAddress.Split('-');
-            string[] master = gw.MasterIp.Split('.');
+            // MasterIp is optional; without one the master IP bytes stay zero.
+            string[] master = (gw.MasterIp ?? "0.0.0.0").Split('.');
             string[] serial = new string[] { "" };
             if (gw.SerialNumber != null)
                 serial = gw.SerialNumber.Split('-');
@@ -212,7 +213,7 @@ namespace PrilaDex.Connections
             if (gw.GatewayIp != null)
                 SetConfigData += "\"GatewayIp\": \"" + gw.GatewayIp + "\",";
             if (gw.Name != null)
-                SetConfigData += "\"Name\": \"" + gw.Name + "\",";
+                SetConfigData += "\"Name\": " + JsonConvert.ToString(gw.Name) + ",";
             // A zero group id or zero port is left out of the JSON, so zero cannot be sent as a
             // value through these fields.
             if (gw.GroupId != 0)
@@ -249,7 +250,7 @@ namespace PrilaDex.Connections
                 tmp.Name = ((JValue)tp["Name"]).ToString();
                 tmp.GroupId = Convert.ToUInt16(((JValue)tp["GroupId"]).ToString());
                 tmp.TCPPort = Convert.ToUInt16(((JValue)tp["TCPPort"]).ToString());
-                tmp.MasterIp = ((JValue)tp["MasterIp"]).ToString();
+                tmp.MasterIp = ((JValue)tp["MasterIp"])?.ToString();
 
                 Debug.WriteLine("Gateway IPAddress : " + tmp.IPAddress);
                 Debug.WriteLine("Gateway SubnetMask : " + tmp.SubnetMask);
