@@ -170,10 +170,10 @@ namespace PrilaDex.Tests
             Assert.True(Until(() => GatewayLog.Contains("set-mobile {\"MobileID\":\"mobile-1\",\"Password\":\"pw-1\",\"Alarm\":\"True\",\"Red\":\"True\"," +
                                                         "\"Orange\":\"False\",\"Green\":\"True\",\"Blue\":\"False\",\"White\":\"False\",\"SoundNumber\":\"True\"}")));
 
-            NorriTecAPI.SetInfoMobile(new MobileInfo { MobileId = "mobile-2", MobilePassword = "pw-2", MobileAlarmBlue = true });
+            NorriTecAPI.SetInfoMobile(new MobileInfo { MobileId = "mobile-2", MobilePassword = "pw\"2\\", MobileAlarmBlue = true });
             info = NorriTecAPI.GetInfoMobile();
             Assert.Equal(("mobile-2", true, false), (info.MobileId, info.MobileAlarmBlue, info.MobileAlarmEnable));
-            Assert.True(Until(() => GatewayLog.Contains("set-mobile {\"MobileID\":\"mobile-2\",\"Password\":\"pw-2\",\"Alarm\":\"False\",\"Red\":\"False\"," +
+            Assert.True(Until(() => GatewayLog.Contains("set-mobile {\"MobileID\":\"mobile-2\",\"Password\":\"pw\\\"2\\\\\",\"Alarm\":\"False\",\"Red\":\"False\"," +
                                                         "\"Orange\":\"False\",\"Green\":\"False\",\"Blue\":\"True\",\"White\":\"False\",\"SoundNumber\":\"False\"}")));
         }
     }

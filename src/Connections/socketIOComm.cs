@@ -69,7 +69,7 @@ namespace PrilaDex.Connections
 
             socket.On(Quobject.SocketIoClientDotNet.Client.Socket.EVENT_ERROR, (error) =>
             {
-                Debug.WriteLine("socket({0}) error: " + error, ipAddress);
+                Debug.WriteLine("socket(" + ipAddress + ") error: " + error);
             });
 
             // On disconnect the socket is closed and dropped, so the caller has to call Connect
@@ -179,8 +179,8 @@ namespace PrilaDex.Connections
             {
                 string sendJson;
                 sendJson = "{";
-                sendJson += "\"MobileID\": \"" + mbid + "\",";
-                sendJson += "\"Password\": \"" + mbpw + "\",";
+                sendJson += "\"MobileID\": " + JsonConvert.ToString(mbid) + ",";
+                sendJson += "\"Password\": " + JsonConvert.ToString(mbpw) + ",";
                 sendJson += "\"Alarm\": \"" + value.ToString() + "\",";
                 sendJson += "\"Red\": \"" + redAlarm.ToString() + "\",";
                 sendJson += "\"Orange\": \"" + yellowAlarm.ToString() + "\",";
