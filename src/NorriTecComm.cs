@@ -131,20 +131,19 @@ namespace PrilaDex
                 connectionDelegate(connection, ipAddress);
         }
         /// <summary>
-        /// The connection type is stored before the disconnected check. A call that throws here
-        /// still changes which transport RegistReceivedDelegate, ClearReceivedDelegate and IsOpen
-        /// use.
+        /// The connection type is stored only after the disconnected check, so a call that throws
+        /// here leaves the current link as it was.
         /// </summary>
         public bool Connect(ConnType type, string address, int baudrateOrLanPortNumber)
         {
             bool flag = false;
 
-            connectionType = type;
-
             // A second Connect without Disconnect throws. ConnectionStatus must be the
             // DISCONNECTED value for a fresh connection to proceed.
             if (ConnectionStatus != ConnType.DISCONNECTED)
                 throw new Exception("[ERROR] You have to disconnect the current connection first");
+
+            connectionType = type;
 
             switch (type)
             {
@@ -665,8 +664,10 @@ namespace PrilaDex
             data[5] = (byte)soundSource;
             data[6] = (byte)(lampLayerCount);
 
-            // The name slot covers bytes 7 through 16. A name longer than 10 bytes runs into the
-            // channel bytes, and one longer than 15 bytes throws IndexOutOfRangeException.
+            // The name slot covers bytes 7 through 16. A name over 10 bytes returns without
+            // sending anything, as in the other overload.
+            if (RouterName.Length > 10)
+                return;
             for (int i = 0; i < RouterName.Length; i++)
             {
                 data[7 + i] = RouterName[i];
@@ -967,7 +968,7 @@ namespace PrilaDex
                                   false, new ushort[1] { 0 },
                                     RFMessage.Command.GWUSB_Set_Configure, 
                                     RFMessage.Reply.reply_serial,
-                                    0,
+                                    replydelay,
                                     data),
                                     times);
             
@@ -985,10 +986,7 @@ namespace PrilaDex
             byte[] data = new byte[80];
 
             byte[] NameBytes = ASCIIEncoding.Default.GetBytes(gateway.Name);
-            // The limit checks the string's character count, not the encoded byte count. Text that
-            // encodes to more than one byte per character can therefore pass this check and
-            // overflow into the group id bytes.
-            if (gateway.Name.Length > 20) return false;
+            if (NameBytes.Length > 20) return false;
 
             for (int i = 0; i < NameBytes.Length; i++)
                 data[Index + i] = NameBytes[i];
@@ -1044,9 +1042,9 @@ namespace PrilaDex
             Index++;
 
             byte[] CompanyIdBytes = ASCIIEncoding.Default.GetBytes(gateway.CompanyId);
-            // The company id is checked only after all other fields are filled. An over-long id
-            // returns false with nothing sent.
-            if (gateway.CompanyId.Length > 20) return false;
+            // The company id is checked only after all other fields are filled. An id over 20
+            // encoded bytes returns false with nothing sent.
+            if (CompanyIdBytes.Length > 20) return false;
 
             for (int i = 0; i < CompanyIdBytes.Length; i++)
                 data[Index + i] = CompanyIdBytes[i];
@@ -1164,7 +1162,7 @@ namespace PrilaDex
             byte[] data = new byte[80];
 
             byte[] NameBytes = ASCIIEncoding.Default.GetBytes(gateway.Name);
-            if (gateway.Name.Length > 20) return false;
+            if (NameBytes.Length > 20) return false;
 
             for (int i = 0; i < NameBytes.Length; i++)
                 data[Index + i] = NameBytes[i];
@@ -1219,7 +1217,7 @@ namespace PrilaDex
             Index++;
 
             byte[] CompanyIdBytes = ASCIIEncoding.Default.GetBytes(gateway.CompanyId);
-            if (gateway.CompanyId.Length > 20) return false;
+            if (CompanyIdBytes.Length > 20) return false;
 
             for (int i = 0; i < CompanyIdBytes.Length; i++)
                 data[Index + i] = CompanyIdBytes[i];

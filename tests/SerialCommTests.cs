@@ -90,6 +90,8 @@ namespace PrilaDex.Tests
             router = Take(3, RFMessage.Command.Router_Set_Configure).Last().router;
             Assert.Equal(((ushort)301, "Renamed-Tower", (byte)8), (router.NodeId, router.Name, router.TTL));
 
+            // A name over its 10 bytes is refused, as in the other overload, not written over the channel.
+            comm.RouterSetConfigure(301, 302, 32, SoundType.BUZZER, SoundSource.WA, 4, Encoding.ASCII.GetBytes("Longer than ten"), 13, 0x3333, -3, 7, 0, 1);
             comm.RouterSetConfigure(301, 302, 32, SoundType.BUZZER, SoundSource.WA, 4, Encoding.ASCII.GetBytes("Short"), 13, 0x3333, -3, 7, 0, 1);
             router = Assert.Single(Take(1, RFMessage.Command.Router_Set_Configure)).router;
             Assert.Equal(((ushort)302, (ushort)32, SoundType.BUZZER, "Short", (byte)13, -3, (byte)7),
