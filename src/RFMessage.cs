@@ -152,7 +152,7 @@ namespace PrilaDex
             result = result + "Length : 0x" + Length.ToString("X4") + "\r\n";
             result = result + "IsGroup : " + IsGroup.ToString() + "\r\n";
             result = result + "DestinationCount : 0x" + DestinationCount.ToString("X4") + "\r\n";
-            for (int i = 0; i < Destination.Length; i++)
+            for (int i = 0; Destination != null && i < Destination.Length; i++)
                 result = result + "Destination[" + i + "] : 0x" + Destination[i].ToString("X4") + "\r\n";
             result = result + "SourceNodeID : 0x" + SourceNodeID.ToString("X4") + "\r\n";
             result = result + "SourceGroupID : 0x" + SourceGroupID.ToString("X4") + "\r\n";
@@ -454,7 +454,7 @@ namespace PrilaDex
         }
         /// <summary>
         /// A malformed hex string becomes an empty array, which then fails inside the byte parser
-        /// and comes back as a partly filled message.
+        /// and comes back as null.
         /// </summary>
         public static RFMessage Parse(string hexString)
         {
@@ -463,9 +463,8 @@ namespace PrilaDex
         }
 
         /// <summary>
-        /// Returns null for netflood or mesh replies and for scan replies while RouterScanStop is
-        /// set. On any exception it logs and still returns the partly filled message, so callers
-        /// cannot tell a bad packet from a good one by null alone.
+        /// Returns null for netflood or mesh replies, for scan replies while RouterScanStop is set,
+        /// and for a packet that cannot be read, whose exception is logged.
         /// </summary>
         public static RFMessage Parse(byte[] msg)
         {
@@ -762,7 +761,7 @@ namespace PrilaDex
                 Debug.WriteLine("[Error] packet error!" + exp);
             }
 
-            return rfmsg;
+            return null;
         }
 
         //Unique command continuously Send to ten packets but want stop routerscan 

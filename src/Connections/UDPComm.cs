@@ -119,9 +119,9 @@ namespace PrilaDex.Connections
                             Debug.WriteLine("UDP message could not be parsed from " + Remote + " : " + e.Message);
                             continue;
                         }
-                        if (msg != null && receivedDelegate != null)
+                        if (msg != null)
                         {
-                            receivedDelegate(msg);
+                            receivedDelegate?.Invoke(msg);
                         }
                     }
                 }
@@ -176,10 +176,9 @@ namespace PrilaDex.Connections
 
                 try
                 {
-                    Socket sendSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                    using Socket sendSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                     sendSocket.EnableBroadcast = true;
-                    sendSocket.SendTo(msg, sender);
-                    sendSocket.Close();
+                    sendSocket.SendTo(msg, length, SocketFlags.None, sender);
                 }
                 catch (Exception e)
                 {
