@@ -8,4 +8,10 @@ namespace PrilaDex
     /// NONE (0) is the default value, distinct from UNKNOWN (-1).
     /// </summary>
     public enum SoundSource { UNKNOWN = -1, NONE = 0, WS = 1, WP = 2, WM = 3, WA = 4, WB = 5 }
+
+    public enum ScanMethod
+    {
+        GROUP = 0,
+        ALL = 1,
+    }
 }

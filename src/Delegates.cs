@@ -14,10 +14,8 @@ namespace PrilaDex
     public delegate void GatewayLanConnectionDelegate(bool connection, string ipAddress);
     public delegate void ReceivedDelegate(NorriTecComm src, RFMessage msg);
     public delegate void RouterStatusEventHandler(UInt16 nodeId, RouterStatus status);
-
-    public enum ScanMethod
-    {
-        GROUP = 0,
-        ALL = 1,
-    }
+    /// <summary>
+    /// Handler for a single text message; the UDP connection that raises it is defined elsewhere.
+    /// </summary>
+    public delegate void UDPConnectionDelegate(string msg);
 }
