@@ -63,7 +63,7 @@ namespace PrilaDex
                     socketIOComm.RegistReceivedDelegate(internalReceivedDelegate);
                     break;
                 case ConnType.GATEWAY_UDP:
-                    UDPComm.Instant.RegistReceivedDelegate(internalReceivedDelegate);
+                    UDPComm.Instance.RegistReceivedDelegate(internalReceivedDelegate);
                     break;
                 default:
                     break;
@@ -87,7 +87,7 @@ namespace PrilaDex
                     socketIOComm.ClearReceivedDelegate();
                     break;
                 case ConnType.GATEWAY_UDP:
-                    UDPComm.Instant.ClearReceivedDelegate();
+                    UDPComm.Instance.ClearReceivedDelegate();
                     break;
                 default:
                     break;
@@ -110,7 +110,7 @@ namespace PrilaDex
                     flag = socketIOComm.IsOpen();
                     break;
                 case ConnType.GATEWAY_UDP:
-                    flag = UDPComm.Instant.IsOpen();
+                    flag = UDPComm.Instance.IsOpen();
                     break;
                 default:
                     break;
@@ -174,7 +174,7 @@ namespace PrilaDex
                 case ConnType.GATEWAY_UDP:
                     // UDP uses a shared singleton and ignores the address and port arguments,
                     // although they are still recorded on success.
-                    flag = UDPComm.Instant.Connect();
+                    flag = UDPComm.Instance.Connect();
                     break;
                 default:
                     break;
@@ -245,7 +245,7 @@ namespace PrilaDex
                     }
                     break;
                 case ConnType.GATEWAY_UDP:
-                    UDPComm.Instant.UDPClose();
+                    UDPComm.Instance.UDPClose();
 
                     ConnectionStatus = ConnType.DISCONNECTED;
                     ConnectAddress = "";
@@ -261,7 +261,7 @@ namespace PrilaDex
         /// </summary>
         public static void DisconnectUDP()
         {
-            UDPComm.Instant.UDPClose();
+            UDPComm.Instance.UDPClose();
 
         }
         public void SetCommGroupId(ushort groupId)
@@ -1405,9 +1405,9 @@ namespace PrilaDex
 
                     break;
                 case ConnType.GATEWAY_UDP:
-                    if (UDPComm.Instant.IsOpen())
+                    if (UDPComm.Instance.IsOpen())
                     {
-                        UDPComm.Instant.UDPSend(packet, packet.Length);
+                        UDPComm.Instance.UDPSend(packet, packet.Length);
                     }
                     break;
                 default:

@@ -15,13 +15,13 @@ namespace PrilaDex.Connections
         /// the same port.
         /// </summary>
         private const int udpSendingPort = 9050;
-        private const int udpLiteningPort = 32150;
+        private const int udpListeningPort = 32150;
 
         /// <summary>
         /// A single shared instance, because only one socket can bind the listening port.
         /// </summary>
-        public static UDPComm Instant { get; } = new UDPComm();
-        public Thread sampleUdpThread;
+        public static UDPComm Instance { get; } = new UDPComm();
+        public Thread receiveThread;
 
         Socket server;
         InternalReceivedDelegate receivedDelegate;
@@ -51,12 +51,12 @@ namespace PrilaDex.Connections
                 UDPClose();
 
                 server = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                server.Bind(new IPEndPoint(IPAddress.Any, udpLiteningPort));
+                server.Bind(new IPEndPoint(IPAddress.Any, udpListeningPort));
 
-                sampleUdpThread = new Thread(new ThreadStart(StartReceiveFrom2));
+                receiveThread = new Thread(new ThreadStart(StartReceiveFrom));
                 // A background thread does not keep the process alive when the application exits.
-                sampleUdpThread.IsBackground = true;
-                sampleUdpThread.Start();
+                receiveThread.IsBackground = true;
+                receiveThread.Start();
 
                 Debug.WriteLine("Started UDP Receiver Thread!\n");
                 return true;
@@ -71,28 +71,27 @@ namespace PrilaDex.Connections
 
         public bool IsOpen()
         {
-            if (sampleUdpThread == null)
+            if (receiveThread == null)
                 return false;
-            return sampleUdpThread.IsAlive;
+            return receiveThread.IsAlive;
         }
 
         /// <summary>
         /// Runs until the socket is closed or a socket error ends the loop; each datagram is parsed
         /// as uppercase hex with no separators.
         /// </summary>
-        public void StartReceiveFrom2()
+        public void StartReceiveFrom()
         {
             try
             {
                 IPEndPoint serverEp = new IPEndPoint(IPAddress.Any, 0);
-                EndPoint Remote = (EndPoint)serverEp;
+                EndPoint Remote = serverEp;
 
                 while (true)
                 {
                     // Datagrams longer than 256 bytes raise MessageSize and are skipped rather
                     // than truncated.
                     byte[] buffer_recv = new byte[256];
-                    byte[] buffer_recv2 = new byte[1024];
                     int length;
                     try
                     {
@@ -145,10 +144,10 @@ namespace PrilaDex.Connections
             if (server != null)
                 server.Close();
 
-            if (sampleUdpThread != null)
+            if (receiveThread != null)
             {
-                sampleUdpThread.Join();
-                sampleUdpThread = null;
+                receiveThread.Join();
+                receiveThread = null;
             }
 
             if (server != null)
@@ -169,10 +168,7 @@ namespace PrilaDex.Connections
             {
                 Debug.WriteLine(curAddress);
                 IPEndPoint sendEp = new IPEndPoint(curAddress, udpSendingPort);
-                EndPoint sender = (EndPoint)sendEp;
-
-                string s = BitConverter.ToString(msg);
-                var bytes = System.Text.Encoding.UTF8.GetBytes(s);
+                EndPoint sender = sendEp;
 
                 try
                 {
