@@ -97,26 +97,26 @@ namespace PrilaDex
 
         public bool IsOpen()
         {
-            bool flag = false;
+            bool isOpen = false;
             switch (connectionType)
             {
                 case ConnType.USB_DONGLE:
                 case ConnType.GATEWAY_COM:
                 case ConnType.ROUTER_FOR_SETTING:
                 case ConnType.ROUTER_FOR_FLASH_UPLOAD:
-                    flag = serialComm.IsOpen();
+                    isOpen = serialComm.IsOpen();
                     break;
                 case ConnType.GATEWAY_LAN:
-                    flag = socketIOComm.IsOpen();
+                    isOpen = socketIOComm.IsOpen();
                     break;
                 case ConnType.GATEWAY_UDP:
-                    flag = UDPComm.Instance.IsOpen();
+                    isOpen = UDPComm.Instance.IsOpen();
                     break;
                 default:
                     break;
             }
 
-            return flag;
+            return isOpen;
         }
 
         public void SetGatewayLanConnectionDelegate(GatewayLanConnectionDelegate handler)
@@ -136,7 +136,7 @@ namespace PrilaDex
         /// </summary>
         public bool Connect(ConnType type, string address, int baudrateOrLanPortNumber)
         {
-            bool flag = false;
+            bool connected = false;
 
             // A second Connect without Disconnect throws. ConnectionStatus must be the
             // DISCONNECTED value for a fresh connection to proceed.
@@ -149,23 +149,23 @@ namespace PrilaDex
             {
                 case ConnType.USB_DONGLE:
                     if (serialComm == null) serialComm = new SerialComm();
-                    flag = serialComm.Connect(address, baudrateOrLanPortNumber);
+                    connected = serialComm.Connect(address, baudrateOrLanPortNumber);
                     break;
                 case ConnType.GATEWAY_COM:
                     if (serialComm == null) serialComm = new SerialComm();
-                    flag = serialComm.Connect(address, baudrateOrLanPortNumber);
+                    connected = serialComm.Connect(address, baudrateOrLanPortNumber);
                     break;
 				case ConnType.ROUTER_FOR_SETTING:
 					if (serialComm == null) serialComm = new SerialComm();
-                    flag = serialComm.Connect(address, baudrateOrLanPortNumber);
+                    connected = serialComm.Connect(address, baudrateOrLanPortNumber);
                     break;
                 case ConnType.ROUTER_FOR_FLASH_UPLOAD:
                     if (serialComm == null) serialComm = new SerialComm();
-                    flag = serialComm.Connect(address, baudrateOrLanPortNumber);
+                    connected = serialComm.Connect(address, baudrateOrLanPortNumber);
                     break;
                 case ConnType.GATEWAY_LAN:
                     if (socketIOComm == null) socketIOComm = new socketIOComm();
-                    flag = socketIOComm.Connect(address, baudrateOrLanPortNumber);
+                    connected = socketIOComm.Connect(address, baudrateOrLanPortNumber);
 
                     // The LAN connection callback is attached after Connect returns, so a
                     // connection event raised during Connect itself is not forwarded.
@@ -174,13 +174,13 @@ namespace PrilaDex
                 case ConnType.GATEWAY_UDP:
                     // UDP uses a shared singleton and ignores the address and port arguments,
                     // although they are still recorded on success.
-                    flag = UDPComm.Instance.Connect();
+                    connected = UDPComm.Instance.Connect();
                     break;
                 default:
                     break;
             }
 
-            if (flag)
+            if (connected)
             {
                 ConnectionStatus = type;
                 ConnectAddress = address;
@@ -193,8 +193,8 @@ namespace PrilaDex
                 ConnectAddress = "";
                 BaudrateOrLanPortNumber = -1;
             }
-            Debug.WriteLine("connected = " + flag.ToString());
-            return flag;
+            Debug.WriteLine("connected = " + connected.ToString());
+            return connected;
         }
 
         /// <summary>
@@ -330,7 +330,7 @@ namespace PrilaDex
                 timerWait.Interval = (1000 - timeval / 10000);
                 // The delayed branch reads the router's LED fields only when the timer fires, so
                 // changes made to `router` during the wait go into the frame.
-                timerWait.Elapsed += ((senders, eee) =>
+                timerWait.Elapsed += ((sender, e) =>
                 {
                     // RouterScanIgnore is called immediately before building the frame in both
                     // branches; keep that order if the send is moved.
@@ -354,7 +354,7 @@ namespace PrilaDex
                                                     SelectedNodeIdCount, 
                                                     RFMessage.Command.Router_Control, 
                                                     RFMessage.Reply.reply_not,
-                                                    (byte)3,
+                                                    3,
                                                     data), 
                                                     1);
                     // A one-shot wait: the timer disposes itself after its first tick, so no
@@ -384,7 +384,7 @@ namespace PrilaDex
                                                 SelectedNodeIdCount, 
                                                 RFMessage.Command.Router_Control, 
                                                 RFMessage.Reply.reply_not,
-                                                (byte)3,
+                                                3,
                                                 data), 1);
             }
         }
@@ -446,7 +446,7 @@ namespace PrilaDex
                 // router.PlayingSoundNumber during the wait are not sent.
                 byte[] dataDelay = { 0xff, 0xff, 0x00 };
                 dataDelay[2] =  router.PlayingSoundNumber;
-                timerWait.Elapsed += ((senders, eee) =>
+                timerWait.Elapsed += ((sender, e) =>
                 {
                     RFMessage.RouterScanIgnore();
                     Send(RFMessage.Generate(RFMessage.StartBit.GconV1StartBit,
@@ -542,13 +542,13 @@ namespace PrilaDex
             // Records the scan time that SelectedLedControl and SoundControl(ushort[], Router)
             // check, so control frames are deferred for one second after this scan.
             Scanticks = DateTimeOffset.Now.Ticks;
-            byte[] _data = new byte[3] { 0xff, 0xff, 0xff };
+            byte[] data = new byte[3] { 0xff, 0xff, 0xff };
             Send(RFMessage.Generate(RFMessage.StartBit.GconV1StartBit,
                                     false, RouterNodeId,
                                     RFMessage.Command.Reply_Router_Status_Path,
                                     RFMessage.Reply.reply_mesh,
                                     replydelay, 
-                                    _data),
+                                    data),
                                     times);
         }
 
@@ -556,7 +556,7 @@ namespace PrilaDex
         {
             // 65535 is used as the target for the network-wide scan, sent with netflood replies.
             Send(RFMessage.Generate(RFMessage.StartBit.GconV1StartBit,
-                                    false, (ushort)65535,
+                                    false, 65535,
                                     RFMessage.Command.Router_Get_Status_Path_Scan,
                                     RFMessage.Reply.reply_netflood,
                                     replydelay, 
@@ -605,7 +605,7 @@ namespace PrilaDex
             }
 
             Send(RFMessage.Generate(RFMessage.StartBit.GconV1StartBit,
-                                    false, (ushort)65535, 
+                                    false, 65535, 
                                     RFMessage.Command.Reply_Router_beacon,
                                     RFMessage.Reply.reply_beacon_start,
                                     0, 
@@ -662,7 +662,7 @@ namespace PrilaDex
             data[3] = (byte)(toBeGroupId & 0xff);
             data[4] = (byte)soundType;
             data[5] = (byte)soundSource;
-            data[6] = (byte)(lampLayerCount);
+            data[6] = lampLayerCount;
 
             // The name slot covers bytes 7 through 16. A name over 10 bytes returns without
             // sending anything, as in the other overload.
@@ -673,7 +673,7 @@ namespace PrilaDex
                 data[7 + i] = RouterName[i];
             }
 
-            data[17] = (byte)(channel);
+            data[17] = channel;
             data[18] = (byte)(panId >> 8);
             data[19] = (byte)(panId & 0xff);
             data[20] = (byte)(txpower);
@@ -731,7 +731,7 @@ namespace PrilaDex
 
             index += 20;
 
-            data[index] = (byte)(router.Channel);
+            data[index] = router.Channel;
             index++;
 
             data[index]     = (byte)(router.PandId >> 8);
@@ -742,7 +742,7 @@ namespace PrilaDex
             data[index] = (byte)(router.TxPower);
             index++;
 
-            data[index] = (byte)(router.TTL);
+            data[index] = router.TTL;
             index++;
 
 
@@ -907,8 +907,6 @@ namespace PrilaDex
             if (NameBytes.Length > 10) return false;
             // 0xffff is rejected, so the largest accepted group id is 0xfffe.
             if (!(groupIds < 0xffff)) return false; // 2 BYTE 숫자 범위 초과
-
-            byte[] groupsBytes = BitConverter.GetBytes(groupIds);
 
             for (int i = 0; i < data.Length; i++)
                 data[i] = 0;
@@ -1094,8 +1092,6 @@ namespace PrilaDex
             if (NameBytes.Length > 10) return false;
             if (!(groupIds < 0xffff)) return false; // 2 BYTE 숫자
 
-            byte[] groupsBytes = BitConverter.GetBytes(groupIds);
-
             for (int i = 0; i < data.Length; i++)
                 data[i] = 0;
 
@@ -1246,8 +1242,6 @@ namespace PrilaDex
             if (NameBytes.Length > 20) return false;
             if (!(newGroupId < 0xffff)) return false; // 2 BYTE 숫자
 
-            byte[] groupsBytes = BitConverter.GetBytes(newGroupId);
-
             for (int i = 0; i < data.Length; i++)
                 data[Index + i] = 0;
 
@@ -1258,7 +1252,7 @@ namespace PrilaDex
             data[Index++] = (byte)(newGroupId >> 8);
             data[Index++] = (byte)newGroupId;
            
-            data[Index++] = (byte)channel;
+            data[Index++] = channel;
             data[Index++] = (byte)(panId >> 8);
             data[Index++] = (byte)panId;
             data[Index++] = (byte)txpower;
@@ -1297,7 +1291,7 @@ namespace PrilaDex
             data[Index + 1] = (byte)(usbDongle.GroupId);
             Index += 2;
 
-            data[Index] = (byte)(usbDongle.Channel);
+            data[Index] = usbDongle.Channel;
             Index++;
 
             data[Index] = (byte)(usbDongle.PandId >> 8);
@@ -1345,7 +1339,7 @@ namespace PrilaDex
                     count = 0;
                     serialComm.Send(packet);
 
-                    int num0 = count++;
+                    count++;
 
                     System.Timers.Timer timer = new System.Timers.Timer();
                     timer.Interval = 500;
@@ -1381,7 +1375,7 @@ namespace PrilaDex
                         // read again on every repeat tick, so changing it while repeats are
                         // pending redirects the remaining sends.
                         socketIOComm.Send(TargetGroupId, RFMessage.ByteToHexString(packet));
-                        int num = count++;
+                        count++;
 
                         System.Timers.Timer timer0 = new System.Timers.Timer();
                         timer0.Interval = 500;
