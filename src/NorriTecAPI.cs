@@ -69,7 +69,7 @@ namespace PrilaDex
         private static int sendControlSoundCount = 0;
 
         private static int scanIndex = 0;
-        private static Timer timerIgnoreRouterSTatus = null;
+        private static Timer timerIgnoreRouterStatus = null;
         private static Timer timerRestartScan = null;
 
         /// <summary>
@@ -186,16 +186,16 @@ namespace PrilaDex
         /// </summary>
         public static Task<USBDongleInfo> GetInfoUSBDongle(string portName)
         {
-            Func<USBDongleInfo> p = () =>
+            Func<USBDongleInfo> getInfo = () =>
             {
                 var disconnectedInfo = new USBDongleInfo
                 {
                     portName = ""
                 };
                 int sendCnt = 0;
-                NorriTecComm comm_copied = commList.Find(x => x.ConnectAddress.Equals(portName));
+                NorriTecComm comm = commList.Find(x => x.ConnectAddress.Equals(portName));
 
-                if (comm_copied == null)
+                if (comm == null)
                 {
                     return disconnectedInfo;
                 }
@@ -203,9 +203,9 @@ namespace PrilaDex
                 Object val;
                 // The cached entry is dropped first so the loop below only ends on a reply that
                 // arrives after this call.
-                if (controllerList.TryGetValue("U:" + comm_copied.ConnectAddress, out val) && val.GetType().Equals(typeof(USBDongleInfo)))
+                if (controllerList.TryGetValue("U:" + comm.ConnectAddress, out val) && val.GetType().Equals(typeof(USBDongleInfo)))
                 {
-                    controllerList.Remove("U:" + comm_copied.ConnectAddress);
+                    controllerList.Remove("U:" + comm.ConnectAddress);
                 }
                 // At most two configure requests go out, one second apart: sendCnt 0 and 1 send,
                 // and 2 breaks. If no reply arrives, val is whatever the last TryGetValue left,
@@ -214,7 +214,7 @@ namespace PrilaDex
                 {
                     // Stops waiting as soon as the comm is disconnected, because no reply can
                     // come.
-                    if (comm_copied == null || comm_copied.ConnectionStatus == ConnType.DISCONNECTED)
+                    if (comm == null || comm.ConnectionStatus == ConnType.DISCONNECTED)
                     {
                         return disconnectedInfo;
                     }
@@ -223,7 +223,7 @@ namespace PrilaDex
                         break;
                     }
 
-                    comm_copied.DongleGetConfigure();
+                    comm.DongleGetConfigure();
                     Thread.Sleep(1000);
                 }
 
@@ -235,9 +235,9 @@ namespace PrilaDex
                     return disconnectedInfo;
             };
 
-            Task<USBDongleInfo> tt = new Task<USBDongleInfo>(p);
-            tt.Start();
-            return tt;
+            Task<USBDongleInfo> task = new Task<USBDongleInfo>(getInfo);
+            task.Start();
+            return task;
         }
         #endregion
 
@@ -325,27 +325,27 @@ namespace PrilaDex
         /// </summary>
         public static Task<GatewayInfo> GetInfoGatewayUSB(string portName)
         {
-            Func<GatewayInfo> p = () =>
+            Func<GatewayInfo> getInfo = () =>
             {
                 var disconnectedAddress = new GatewayInfo { ipAddress = "" };
                 int sendCnt = 0;
-                NorriTecComm comm_copied = commList.Find(x => x.ConnectAddress.Equals(portName));
+                NorriTecComm comm = commList.Find(x => x.ConnectAddress.Equals(portName));
 
-                if (comm_copied == null)
+                if (comm == null)
                 {
                     return disconnectedAddress;
                 }
 
                 Object val;
-                if (controllerList.TryGetValue("G:" + comm_copied.ConnectAddress, out val) && val.GetType().Equals(typeof(GatewayInfo)))
+                if (controllerList.TryGetValue("G:" + comm.ConnectAddress, out val) && val.GetType().Equals(typeof(GatewayInfo)))
                 {
-                    controllerList.Remove("G:" + comm_copied.ConnectAddress);
+                    controllerList.Remove("G:" + comm.ConnectAddress);
                 }
                 // Unlike the dongle version, this loop ends on any value under the key, so the
                 // type is checked only after the loop.
                 while (!controllerList.TryGetValue("G:" + portName, out val))
                 {
-                    if (comm_copied == null || comm_copied.ConnectionStatus == ConnType.DISCONNECTED)
+                    if (comm == null || comm.ConnectionStatus == ConnType.DISCONNECTED)
                     {
                         return disconnectedAddress;
                     }
@@ -353,7 +353,7 @@ namespace PrilaDex
                     {
                         break;
                     }
-                    comm_copied.GWUSBGetConfigure(0, 1);
+                    comm.GWUSBGetConfigure(0, 1);
                     Thread.Sleep(1000);
                 }
 
@@ -363,9 +363,9 @@ namespace PrilaDex
                     return disconnectedAddress;
             };
 
-            Task<GatewayInfo> tt = new Task<GatewayInfo>(p);
-            tt.Start();
-            return tt;
+            Task<GatewayInfo> task = new Task<GatewayInfo>(getInfo);
+            task.Start();
+            return task;
         }
         #endregion
 
@@ -474,7 +474,7 @@ namespace PrilaDex
         public static Task<GatewayInfo> GetInfoGatewayLAN(string ipAddress)
         {
 
-            Func<GatewayInfo> p = () =>
+            Func<GatewayInfo> getInfo = () =>
             {
                 var disconnectedAddress = new GatewayInfo { ipAddress = "" };
                 int sendCnt = 0;
@@ -506,9 +506,9 @@ namespace PrilaDex
                     return disconnectedAddress;
             };
 
-            Task<GatewayInfo> tt = new Task<GatewayInfo>(p);
-            tt.Start();
-            return tt;
+            Task<GatewayInfo> task = new Task<GatewayInfo>(getInfo);
+            task.Start();
+            return task;
         }
 
         /// <summary>
@@ -531,7 +531,7 @@ namespace PrilaDex
         /// </summary>
         public static Task<Dictionary<string,string>> FindMacGateways()
         {
-            Func<Dictionary<string , string>> p = () =>
+            Func<Dictionary<string , string>> find = () =>
             {
                 Dictionary<string, string> list = new Dictionary<string, string>();
                 int sendCnt = 0;
@@ -558,9 +558,9 @@ namespace PrilaDex
                 return macIpList;
             };
 
-            Task<Dictionary<string, string>> tt = new Task<Dictionary<string, string>>(p);
-            tt.Start();
-            return tt;
+            Task<Dictionary<string, string>> task = new Task<Dictionary<string, string>>(find);
+            task.Start();
+            return task;
         }
         #endregion
 
@@ -984,7 +984,7 @@ namespace PrilaDex
         public static List<ControllerInfo> GetConnectedControllerList()
         {
             Dictionary<String, Object> temp = new Dictionary<string, object>(controllerList);
-            List<ControllerInfo> wasteTempList = new List<ControllerInfo>();
+            List<ControllerInfo> controllerInfoList = new List<ControllerInfo>();
             if (temp.Keys.Count == 0)
                 return null;
 
@@ -1010,7 +1010,7 @@ namespace PrilaDex
                             txPower = tempInfo.TxPower,
                             scanNode = tempInfo.scanNode
                         };
-                        wasteTempList.Add(eachInfo);
+                        controllerInfoList.Add(eachInfo);
                     }
                     else if (key.Contains("U:") && val.GetType().Equals(typeof(USBDongleInfo)))
                     {
@@ -1025,11 +1025,11 @@ namespace PrilaDex
                             txPower = tempInfo.TxPower,
                             scanNode = tempInfo.scanNode
                         };
-                        wasteTempList.Add(eachInfo);
+                        controllerInfoList.Add(eachInfo);
                     }
                 }
             }
-            return wasteTempList;
+            return controllerInfoList;
         }
         #endregion
 
@@ -1231,24 +1231,24 @@ namespace PrilaDex
         private static void IgnoreGetRouterStatusTemporary(int millisec)
         {
             routerStatusIgnore = true;
-            if (timerIgnoreRouterSTatus != null)
+            if (timerIgnoreRouterStatus != null)
             {
-                timerIgnoreRouterSTatus.Stop();
-                timerIgnoreRouterSTatus.Dispose();
-                timerIgnoreRouterSTatus = null;
+                timerIgnoreRouterStatus.Stop();
+                timerIgnoreRouterStatus.Dispose();
+                timerIgnoreRouterStatus = null;
             }
-            timerIgnoreRouterSTatus = new Timer();
-            timerIgnoreRouterSTatus.Interval = millisec;
-            timerIgnoreRouterSTatus.Elapsed += (o, e) =>
+            timerIgnoreRouterStatus = new Timer();
+            timerIgnoreRouterStatus.Interval = millisec;
+            timerIgnoreRouterStatus.Elapsed += (o, e) =>
             {
                 // The flag is cleared before the timer is disposed, so replies are accepted again
                 // as soon as the window ends.
                 routerStatusIgnore = false;
-                timerIgnoreRouterSTatus.Stop();
-                timerIgnoreRouterSTatus.Dispose();
-                timerIgnoreRouterSTatus = null;
+                timerIgnoreRouterStatus.Stop();
+                timerIgnoreRouterStatus.Dispose();
+                timerIgnoreRouterStatus = null;
             };
-            timerIgnoreRouterSTatus.Start();
+            timerIgnoreRouterStatus.Start();
             IgnoreScanTemporary(millisec);
         }
 
@@ -1511,17 +1511,17 @@ namespace PrilaDex
                     }
                     else if (key.Contains("U:") && val.GetType().Equals(typeof(USBDongleInfo)))
                     {
-                        var tempGwInfo = (USBDongleInfo)val;
-                        if (tempGwInfo.groupId == groupId)
+                        var tempInfo = (USBDongleInfo)val;
+                        if (tempInfo.groupId == groupId)
                         {
-                            if (tempGwInfo.scanNode == null)
-                                tempGwInfo.scanNode = new ScanNode();
-                            if (tempGwInfo.scanNode.AddScanNode(nodeId))
+                            if (tempInfo.scanNode == null)
+                                tempInfo.scanNode = new ScanNode();
+                            if (tempInfo.scanNode.AddScanNode(nodeId))
                             {
                                 if (controllerList.ContainsKey(key))
                                     controllerList.Remove(key);
                                 if (!controllerList.ContainsKey(key))
-                                    controllerList.Add(key, tempGwInfo);
+                                    controllerList.Add(key, tempInfo);
                             }
                         }
                     }
@@ -1565,15 +1565,15 @@ namespace PrilaDex
                     }
                     else if (key.Contains("U:") && val.GetType().Equals(typeof(USBDongleInfo)))
                     {
-                        var tempGwInfo = (USBDongleInfo)val;
-                        if (tempGwInfo.scanNode == null)
-                            tempGwInfo.scanNode = new ScanNode();
-                        if (tempGwInfo.scanNode.RemoveScanNode(nodeId))
+                        var tempInfo = (USBDongleInfo)val;
+                        if (tempInfo.scanNode == null)
+                            tempInfo.scanNode = new ScanNode();
+                        if (tempInfo.scanNode.RemoveScanNode(nodeId))
                         {
                             if (controllerList.ContainsKey(key))
                                 controllerList.Remove(key);
                             if (!controllerList.ContainsKey(key))
-                                controllerList.Add(key, tempGwInfo);
+                                controllerList.Add(key, tempInfo);
                         }
                     }
                 }
@@ -1591,7 +1591,6 @@ namespace PrilaDex
                 Object val;
                 if (controllerList.TryGetValue(key, out val) && val != null)
                 {
-                    String address = key.Split(':')[1];
                     if (key.Contains("G:") && val.GetType().Equals(typeof(GatewayInfo)))
                     {
                         var tempInfo = (GatewayInfo)val;
@@ -1639,7 +1638,6 @@ namespace PrilaDex
                 Object val;
                 if (controllerList.TryGetValue(key, out val) && val != null)
                 {
-                    String address = key.Split(':')[1];
                     if (key.Contains("G:") && val.GetType().Equals(typeof(GatewayInfo)))
                     {
                         var tempInfo = (GatewayInfo)val;
