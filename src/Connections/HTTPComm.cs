@@ -49,30 +49,30 @@ namespace PrilaDex.Connections
                 JObject json = JObject.Parse(body);
 
                 Gateway gw = new Gateway();
-                var tp = json["result"];
+                var result = json["result"];
 
 
-                if (((JValue)tp["IPAddress"]).ToString() != null)
+                if (((JValue)result["IPAddress"]).ToString() != null)
                 {
-                    gw.IPAddress = ((JValue)tp["IPAddress"]).ToString();
+                    gw.IPAddress = ((JValue)result["IPAddress"]).ToString();
 
                 }
                 else
                     gw.IPAddress = "";
 
-                if (((JValue)tp["SubnetMask"]).ToString() != null)
-                    gw.SubnetMask = ((JValue)tp["SubnetMask"]).ToString();
+                if (((JValue)result["SubnetMask"]).ToString() != null)
+                    gw.SubnetMask = ((JValue)result["SubnetMask"]).ToString();
                 else
                     gw.SubnetMask = "";
 
-                if (((JValue)tp["GatewayIp"]).ToString() != null)
-                    gw.GatewayIp = ((JValue)tp["GatewayIp"]).ToString();
+                if (((JValue)result["GatewayIp"]).ToString() != null)
+                    gw.GatewayIp = ((JValue)result["GatewayIp"]).ToString();
                 else
                     gw.GatewayIp = "";
 
-                if (((JValue)tp["MacAddress"]).ToString() != null)
+                if (((JValue)result["MacAddress"]).ToString() != null)
                 {
-                    string[] macString = ((JValue)tp["MacAddress"]).ToString().Split(':');
+                    string[] macString = ((JValue)result["MacAddress"]).ToString().Split(':');
                     // Each hex MAC octet is rewritten as a decimal number, e.g. "0A:FF" gives
                     // "10-255".
                     gw.MacAddress = Convert.ToInt16(macString[0], 16).ToString() + "-"
@@ -85,19 +85,19 @@ namespace PrilaDex.Connections
                 else
                     gw.MacAddress = "";
 
-                if (((JValue)tp["TCPPort"]).ToString() != null)
-                    gw.TCPPort = Convert.ToUInt16(((JValue)tp["TCPPort"]).ToString());
+                if (((JValue)result["TCPPort"]).ToString() != null)
+                    gw.TCPPort = Convert.ToUInt16(((JValue)result["TCPPort"]).ToString());
                 else
                     gw.TCPPort = 0;
 
 
-                if (((JValue)tp["Name"]).ToString() != null)
-                    gw.Name = ((JValue)tp["Name"]).ToString();
+                if (((JValue)result["Name"]).ToString() != null)
+                    gw.Name = ((JValue)result["Name"]).ToString();
                 else
                     gw.Name = "";
 
-                if (((JValue)tp["GroupId"]).ToString() != null)
-                    gw.GroupId = Convert.ToUInt16(((JValue)tp["GroupId"]).ToString());
+                if (((JValue)result["GroupId"]).ToString() != null)
+                    gw.GroupId = Convert.ToUInt16(((JValue)result["GroupId"]).ToString());
                 else
                     gw.GroupId = 0;
 
@@ -105,8 +105,8 @@ namespace PrilaDex.Connections
                 // field is left unset.
                 try
                 {
-                    if (((JValue)tp["MasterIp"]).ToString() != null)
-                        gw.MasterIp = ((JValue)tp["MasterIp"]).ToString();
+                    if (((JValue)result["MasterIp"]).ToString() != null)
+                        gw.MasterIp = ((JValue)result["MasterIp"]).ToString();
                 }
                 catch
                 {
@@ -136,12 +136,11 @@ namespace PrilaDex.Connections
             byte[] data = new byte[50];
             // The name occupies bytes 0 to 9; a name longer than 10 bytes runs into the group id,
             // which is then written over it at bytes 10 and 11.
-            byte[] Gatewaynametemp = Encoding.Default.GetBytes(gw.Name);
-            byte[] Gatewaygrouptemp = BitConverter.GetBytes(gw.GroupId);
+            byte[] nameBytes = Encoding.Default.GetBytes(gw.Name);
             for (int i = 0; i < data.Length; i++)
                 data[i] = 0x00;
-            for (int x = 0; x < Gatewaynametemp.Length; x++)
-                data[x] = Gatewaynametemp[x];
+            for (int x = 0; x < nameBytes.Length; x++)
+                data[x] = nameBytes[x];
             // The group id is written big-endian.
             data[10] = (byte)(gw.GroupId >> 8);
             data[11] = (byte)(gw.GroupId);
@@ -237,29 +236,29 @@ namespace PrilaDex.Connections
 
 
                 JObject json = JObject.Parse(body.ToString());
-                Gateway tmp = new Gateway();
+                Gateway updated = new Gateway();
                 Debug.WriteLine(body);
-                var tp = json["result"];
+                var result = json["result"];
 
 
 
-                if (((JValue)tp["IPAddress"]).ToString() != null)
-                    tmp.IPAddress = ((JValue)tp["IPAddress"]).ToString();
-                tmp.SubnetMask = ((JValue)tp["SubnetMask"]).ToString();
-                tmp.GatewayIp = ((JValue)tp["GatewayIp"]).ToString();
-                tmp.Name = ((JValue)tp["Name"]).ToString();
-                tmp.GroupId = Convert.ToUInt16(((JValue)tp["GroupId"]).ToString());
-                tmp.TCPPort = Convert.ToUInt16(((JValue)tp["TCPPort"]).ToString());
-                tmp.MasterIp = ((JValue)tp["MasterIp"])?.ToString();
+                if (((JValue)result["IPAddress"]).ToString() != null)
+                    updated.IPAddress = ((JValue)result["IPAddress"]).ToString();
+                updated.SubnetMask = ((JValue)result["SubnetMask"]).ToString();
+                updated.GatewayIp = ((JValue)result["GatewayIp"]).ToString();
+                updated.Name = ((JValue)result["Name"]).ToString();
+                updated.GroupId = Convert.ToUInt16(((JValue)result["GroupId"]).ToString());
+                updated.TCPPort = Convert.ToUInt16(((JValue)result["TCPPort"]).ToString());
+                updated.MasterIp = ((JValue)result["MasterIp"])?.ToString();
 
-                Debug.WriteLine("Gateway IPAddress : " + tmp.IPAddress);
-                Debug.WriteLine("Gateway SubnetMask : " + tmp.SubnetMask);
-                Debug.WriteLine("Gateway GatewayIp : " + tmp.GatewayIp);
-                Debug.WriteLine("Gateway Name : " + tmp.Name);
-                Debug.WriteLine("Gateway GroupId : " + tmp.GroupId);
-                Debug.WriteLine("Gateway MasterIp : " + tmp.MasterIp);
-                Debug.WriteLine("Gateway tcpport : " + tmp.TCPPort);
-                return tmp;
+                Debug.WriteLine("Gateway IPAddress : " + updated.IPAddress);
+                Debug.WriteLine("Gateway SubnetMask : " + updated.SubnetMask);
+                Debug.WriteLine("Gateway GatewayIp : " + updated.GatewayIp);
+                Debug.WriteLine("Gateway Name : " + updated.Name);
+                Debug.WriteLine("Gateway GroupId : " + updated.GroupId);
+                Debug.WriteLine("Gateway MasterIp : " + updated.MasterIp);
+                Debug.WriteLine("Gateway tcpport : " + updated.TCPPort);
+                return updated;
             }
             catch (JsonReaderException e)
             {
