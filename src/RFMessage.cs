@@ -179,11 +179,11 @@ namespace PrilaDex
                 TTL = (byte)NorriTecCommPacketConfig.NorriTecCommPacketConfig.QCPCCtTTL;
 
             // An empty dests array gives a frame with a count of 0 and no address bytes.
-            int sizea = dests.Length*2;//dests = DestinationCount
-            int sizeb = (data == null) ? 0 : (UInt16)data.Length;
+            int destsSize = dests.Length*2;//dests = DestinationCount
+            int dataSize = (data == null) ? 0 : (UInt16)data.Length;
 
             //including the users data
-            UInt16 length = (UInt16)((sizea + sizeb) + 12);//length to last add user data
+            UInt16 length = (UInt16)((destsSize + dataSize) + 12);//length to last add user data
 
             byte[] buffer = new byte[length];
 
@@ -204,11 +204,11 @@ namespace PrilaDex
                 NorritecPacketSeqNo = 0x00;
             buffer[i++] = NorritecPacketSeqNo ;
 
-            byte bb = group ? (byte)1 : (byte)0;
+            byte groupBit = group ? (byte)1 : (byte)0;
             // The group flag sits in bit 6 and the count uses only the low 6 bits. More than 63
             // destinations would still be written out, but the count would wrap, so the receiver
             // would misread the frame.
-            buffer[i++] = (byte)((bb << 6) | (byte)(dests.Length & 0x3F));//address = DestinationCount
+            buffer[i++] = (byte)((groupBit << 6) | (byte)(dests.Length & 0x3F));//address = DestinationCount
 
             //Destination  先高位 后低位
             foreach (UInt16 d in dests)
@@ -263,11 +263,11 @@ namespace PrilaDex
                 TTL = (byte)NorriTecCommPacketConfig.NorriTecCommPacketConfig.QCPCCtTTL;
 
             byte checksum = 0;
-            int sizea = 2;//dests = DestinationCount
-            int sizeb = (data == null) ? 0 : (UInt16)data.Length;
+            int destsSize = 2;//dests = DestinationCount
+            int dataSize = (data == null) ? 0 : (UInt16)data.Length;
 
             //including the users data
-            UInt16 length = (UInt16)((sizea + sizeb) + 12);//length to last add user data
+            UInt16 length = (UInt16)((destsSize + dataSize) + 12);//length to last add user data
 
             byte[] buffer = new byte[length];
 
@@ -285,8 +285,8 @@ namespace PrilaDex
                 NorritecPacketSeqNo = 0x00;
             buffer[i++] = NorritecPacketSeqNo;
 
-            byte bb = group ? (byte)1 : (byte)0;
-            buffer[i++] = (byte)((bb << 6) | 0x01);//address = DestinationCount
+            byte groupBit = group ? (byte)1 : (byte)0;
+            buffer[i++] = (byte)((groupBit << 6) | 0x01);//address = DestinationCount
             //Destination  先高位 后低位
             buffer[i++] = (byte)(dests >> 8);
             buffer[i++] = (byte)dests;
@@ -334,11 +334,11 @@ namespace PrilaDex
                 TTL = (byte)NorriTecCommPacketConfig.NorriTecCommPacketConfig.QCPCRtTTL;
             else
                 TTL = (byte)NorriTecCommPacketConfig.NorriTecCommPacketConfig.QCPCCtTTL;
-            int sizea = destsCount * 2;//dests = DestinationCount
-            int sizeb = (data == null) ? 0 : (UInt16)data.Length;
+            int destsSize = destsCount * 2;//dests = DestinationCount
+            int dataSize = (data == null) ? 0 : (UInt16)data.Length;
 
             //including the users data
-            UInt16 length = (UInt16)((sizea + sizeb) + 12);//length to last add user data
+            UInt16 length = (UInt16)((destsSize + dataSize) + 12);//length to last add user data
 
             byte[] buffer = new byte[length];
 
@@ -359,8 +359,8 @@ namespace PrilaDex
                     NorritecPacketSeqNo = 0x00;
                 buffer[i++] = NorritecPacketSeqNo;
 
-                byte bb = group ? (byte)1 : (byte)0; 
-                buffer[i++] = (byte)((bb << 6) | (byte)(destsCount & 0x3F));//注意 先计算（） //address = DestinationCount
+                byte groupBit = group ? (byte)1 : (byte)0; 
+                buffer[i++] = (byte)((groupBit << 6) | (byte)(destsCount & 0x3F));//注意 先计算（） //address = DestinationCount
                 
                 //Destination  先高位 后低位
                 for (int j = 0; j < destsCount; j++)
@@ -416,9 +416,9 @@ namespace PrilaDex
             byte checksum = 0;
             byte TTL = (byte)NorriTecCommPacketConfig.NorriTecCommPacketConfig.QCPCCtTTL; 
             int size = 5;
-            int sizeb = (data == null) ? 0 : (UInt16)data.Length;
+            int dataSize = (data == null) ? 0 : (UInt16)data.Length;
 
-            UInt16 length = (UInt16)(size + sizeb);
+            UInt16 length = (UInt16)(size + dataSize);
 
             byte[] buffer = new byte[length];
 
@@ -500,7 +500,7 @@ namespace PrilaDex
                 rfmsg.Length = (UInt16)((msg[p++] << 8) | msg[p++]); 
                 // Skips the sequence number byte that follows the length.
                 p++;
-                rfmsg.IsGroup = ((msg[p] >> 6) == 1) ? true : false;
+                rfmsg.IsGroup = (msg[p] >> 6) == 1;
                 rfmsg.DestinationCount = (UInt16)(msg[p++] & 0x3F);
                 rfmsg.Destination = new UInt16[rfmsg.DestinationCount];
                 for (i = 0; i < rfmsg.Destination.Length; i++)
@@ -716,7 +716,7 @@ namespace PrilaDex
                             // into the catch below.
                             rfmsg.router.SoundType = (SoundType)Enum.Parse(typeof(SoundType), rfmsg.Data[i].ToString().ToUpper());  //byte to enum but sounttype is uppercase
                             i = i + 1;
-                            rfmsg.router.SoundSource = (SoundSource)Enum.Parse(typeof(SoundSource), rfmsg.Data[i].ToString().ToUpper());;
+                            rfmsg.router.SoundSource = (SoundSource)Enum.Parse(typeof(SoundSource), rfmsg.Data[i].ToString().ToUpper());
                             i = i + 1;
                             rfmsg.router.LampLayerCount = rfmsg.Data[i];
                             i = i + 1;
@@ -824,13 +824,12 @@ namespace PrilaDex
         #region Helper Function
         public static byte[] StringToByteArray(string hex)
         {
-            byte[] ba = new byte[0];
-            byte[] bb;
+            byte[] bytes;
             try
             {
                 // An odd-length string makes the last Substring throw, so the whole result becomes
                 // an empty array rather than a truncated one.
-                bb = Enumerable.Range(0, hex.Length)
+                bytes = Enumerable.Range(0, hex.Length)
                                  .Where(x => x % 2 == 0)
                                  .Select(x => Convert.ToByte(hex.Substring(x, 2), 16))
                                  .ToArray();
@@ -838,11 +837,11 @@ namespace PrilaDex
             }
             catch
             {
-                bb = ba;
+                bytes = new byte[0];
             }
 
 
-            return bb;
+            return bytes;
         }
         public static string ByteToHexString(byte[] arr)
         {

@@ -33,13 +33,13 @@ namespace PrilaDex.NorriTecCommPacketConfig
         public static bool SetQCPCDefaultValue()
         {
             // Set Default Value to New
-            QCPCRtTTL = (UInt16)QCPCRtTTLDefault;
-            QCPCRtAliveCnt = (UInt16)QCPCRtAliveCntDefault;
-            QCPCRtReqCnt = (UInt16)QCPCRtReqCntDefault;
-            QCPCRtResCyl = (UInt16)QCPCRtResCylDefault;
-            QCPCRtNodeNum = (UInt16)QCPCRtNodeNumDefault;
-            QCPCCtTTL = (UInt16)QCPCCtTTLDefault;
-            QCPCCtReqCnt = (UInt16)QCPCCtReqCntDefault;
+            QCPCRtTTL = QCPCRtTTLDefault;
+            QCPCRtAliveCnt = QCPCRtAliveCntDefault;
+            QCPCRtReqCnt = QCPCRtReqCntDefault;
+            QCPCRtResCyl = QCPCRtResCylDefault;
+            QCPCRtNodeNum = QCPCRtNodeNumDefault;
+            QCPCCtTTL = QCPCCtTTLDefault;
+            QCPCCtReqCnt = QCPCCtReqCntDefault;
             return true;
         }
 
