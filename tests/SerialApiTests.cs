@@ -17,6 +17,15 @@ namespace PrilaDex.Tests
             return port;
         }
 
+        /// <summary>Connects the dongle, lists the router in group 10 afresh and opens a control window.</summary>
+        void ConnectDongleToControl(ushort nodeId)
+        {
+            ConnectDongle();
+            NorriTecAPI.DeleteRouterList(nodeId);
+            NorriTecAPI.AddRouterListManually(nodeId, 10);
+            ControlSent();
+        }
+
         [Fact]
         public void DongleConnectsReportsItsInfoAndDisconnects()
         {
@@ -94,10 +103,7 @@ namespace PrilaDex.Tests
         [Fact]
         public void ControlRoutersLEDSwitchesTheLamps()
         {
-            ConnectDongle();
-            NorriTecAPI.DeleteRouterList(101);
-            NorriTecAPI.AddRouterListManually(101, 10);
-            ControlSent();
+            ConnectDongleToControl(101);
             Assert.False(NorriTecAPI.ControlRoutersLED(new ushort[] { 999 }, LEDState.ON, LEDState.ON, LEDState.ON, LEDState.ON, LEDState.ON));
             Assert.True(NorriTecAPI.ControlRoutersLED(new ushort[] { 101 }, LEDState.ON, LEDState.OFF, LEDState.BLINK, LEDState.OFF, LEDState.ON));
             Assert.True(EventFor(101, s => s.Red == LEDState.ON && s.Green == LEDState.BLINK && s.White == LEDState.ON));
@@ -112,10 +118,7 @@ namespace PrilaDex.Tests
         [Fact]
         public void ControlRoutersSoundPlaysTheSound()
         {
-            ConnectDongle();
-            NorriTecAPI.DeleteRouterList(102);
-            NorriTecAPI.AddRouterListManually(102, 10);
-            ControlSent();
+            ConnectDongleToControl(102);
             Assert.True(NorriTecAPI.ControlRoutersSound(new ushort[] { 102 }, 3));
             Assert.True(EventFor(102, s => s.SoundNumber == 3));
             Assert.Equal(3, NorriTecAPI.GetStatusRouter(102).SoundNumber);
@@ -124,10 +127,7 @@ namespace PrilaDex.Tests
         [Fact]
         public void AControlSentWhileAnotherRepeatsReplacesIt()
         {
-            ConnectDongle();
-            NorriTecAPI.DeleteRouterList(102);
-            NorriTecAPI.AddRouterListManually(102, 10);
-            ControlSent();
+            ConnectDongleToControl(102);
             Assert.True(NorriTecAPI.ControlRoutersLED(new ushort[] { 102 }, LEDState.ON, LEDState.ON, LEDState.ON, LEDState.ON, LEDState.ON));
             Thread.Sleep(100);
             Assert.True(NorriTecAPI.ControlRoutersLED(new ushort[] { 102 }, LEDState.OFF, LEDState.OFF, LEDState.OFF, LEDState.OFF, LEDState.BLINK));
